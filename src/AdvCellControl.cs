@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.ComponentModel;
 using System.Windows.Data;
 using System.Windows.Input;
-using DevComponents.WPF.Controls.Primitives;
 using System.Windows.Threading;
 using System.Xaml;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Collections.Generic;
-using DevComponents.WPF.Controls.Behaviors;
 
 namespace DevComponents.WPF.Controls
 {

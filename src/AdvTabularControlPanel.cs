@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using DevComponents.WPF.Windows.Shapes;
 using System.ComponentModel;
 
 namespace DevComponents.WPF.Controls

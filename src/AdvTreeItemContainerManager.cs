@@ -22,7 +22,6 @@ using System.Windows.Threading;
 
 namespace DevComponents.WPF.Controls
 {
-    using DevComponents.WPF.Controls.Extended;
 
     /// <summary>
     /// Provides item management services for an advanced tree control.

@@ -19,12 +19,11 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Markup;
 using System.Windows.Media;
-using DevComponents.WPF.Controls.WorkDock;
 using System.Windows.Threading;
 using System.Windows.Automation;
 using System.Windows.Automation.Peers;
-using DevComponents.WPF.Controls.Automation;
 using System.Data;
 
 namespace DevComponents.WPF.Controls

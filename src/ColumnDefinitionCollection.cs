@@ -9,10 +9,8 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Globalization;
 using System.ComponentModel;
-using DevComponents.WPF.Controls.Design;
 using System.Linq;
 using System.Windows.Threading;
-using DevComponents.WPF.Controls.Interfaces;
 
 namespace DevComponents.WPF.Controls
 {

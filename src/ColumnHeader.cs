@@ -10,7 +10,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Markup;
 using System.Windows.Threading;
-using DevComponents.WPF.Controls.RoutedHelpers;
 
 namespace DevComponents.WPF.Controls
 {

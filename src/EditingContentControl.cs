@@ -11,7 +11,6 @@ using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Windows.Input;
-using DevComponents.DotNetBar2.WPF;
 
 namespace DevComponents.WPF.Controls
 {

@@ -10,12 +10,9 @@ using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
-using System.Windows.Extensions;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using DevComponents.WPF.Controls.Automation.Peers;
-using DevComponents.WPF.Core.Helpers;
 
 namespace DevComponents.WPF.Controls {
     [DesignTimeVisible(true)]

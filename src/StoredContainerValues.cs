@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Windows;
-using DevComponents.WPF.Collections;
 
 namespace DevComponents.WPF.Controls
 {
