@@ -511,7 +511,7 @@ namespace DevComponents.WPF.Controls
 
             // lParam holds signed 16-bit screen coordinates; they are negative on monitors to the
             // left of or above the primary one.
-            Point ptMouseScreen = new Point(LOWORD((int)lParam), HIWORD((int)lParam));
+            Point ptMouseScreen = new Point(LOWORD((int)(long)lParam), HIWORD((int)(long)lParam));
             Point ptMouseWindow = _Window.PointFromScreen(ptMouseScreen);
 
             HT ht = HT.CLIENT;

@@ -388,9 +388,8 @@ namespace DevComponents.WPF.Controls
             if (!e.Handled)
                 return;
             ScrollViewer sv = (ScrollViewer)sender;
-            // This tests the horizontal bar's visibility; whenever it is not visible every wheel
-            // event is released to the parent.
-            if (sv.ComputedHorizontalScrollBarVisibility != Visibility.Visible)
+            // Without a visible vertical bar every wheel event is released to the parent.
+            if (sv.ComputedVerticalScrollBarVisibility != Visibility.Visible)
             {
                 e.Handled = false;
                 return;

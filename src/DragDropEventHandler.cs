@@ -1,0 +1,4 @@
+namespace DevComponents.WPF.Controls
+{
+    public delegate void DragDropEventHandler(object sender, DragDropRoutedEventArgs e);
+}
