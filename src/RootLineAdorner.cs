@@ -56,10 +56,8 @@ namespace DevComponents.WPF.Controls
         /// </summary>
         protected virtual void CreatePens()
         {
-            // The key names are crossed: the vertical pen comes from the horizontal key and vice
-            // versa.
-            VerticalPen = _Node.TryFindResource(AdvTreeNode.HorizontalRootLinePenKey) as Pen ?? new Pen(Brushes.Black, 1);
-            HorizontalPen = _Node.TryFindResource(AdvTreeNode.VerticalRootLinePenKey) as Pen ?? new Pen(Brushes.Black, 1);
+            VerticalPen = _Node.TryFindResource(AdvTreeNode.VerticalRootLinePenKey) as Pen ?? new Pen(Brushes.Black, 1);
+            HorizontalPen = _Node.TryFindResource(AdvTreeNode.HorizontalRootLinePenKey) as Pen ?? new Pen(Brushes.Black, 1);
             // Freeze pens for performance
             VerticalPen.Freeze();
             HorizontalPen.Freeze();
@@ -129,7 +127,7 @@ namespace DevComponents.WPF.Controls
                 // 1 give 100 - (-20) - 1 = 119. Horizontal lines are clipped at this x so they
                 // stay inside the first cell column.
                 cellsXPoint = _Node.CellDefinitions[0].PixelWidth - 
-                    _Node.TranslatePoint(new Point(0, 0), _Node.CellsColumnsPresenter ?? _Node.ParentTable).X -
+                    _Node.TranslatePoint(new Point(0, 0), (UIElement)_Node.CellsColumnsPresenter ?? _Node.ParentTable).X -
                     _Node.CellDefinitions.GridLineWidth;
                 // If the first column is narrower than the expander centre, no line would fit, so
                 // nothing is drawn.
