@@ -877,10 +877,10 @@ namespace DevComponents.WPF.Controls
             if (item == this.ActiveItem)
             {
                 // Node being removed is the active child node - navigate away before we get container to it
-                if (!node.NavigateUp(System.Windows.Input.KeyboardNavigationMode.Once, this.SelectionMode == System.Windows.Controls.SelectionMode.Single))
+                if (!node.NavigateUp(System.Windows.Input.KeyboardNavigationMode.Once, this.SelectionMode == System.Windows.Controls.SelectionMode.Single, false))
                 {
                     if (node.NextSibling != null)
-                        node.NextSibling.NavigateTo(NavigationDirection.Down, this.SelectionMode == System.Windows.Controls.SelectionMode.Single);
+                        node.NextSibling.NavigateTo(NavigationDirection.Down, this.SelectionMode == System.Windows.Controls.SelectionMode.Single, false);
                     else
                         this.Focus();
                 }

@@ -2226,7 +2226,7 @@ namespace DevComponents.WPF.Controls
                 if (nextRow == null)
                     return false;
 
-                nextRow.NavigateTo(NavigationDirection.Left, shouldDoExtendedSelection, false);
+                nextRow.NavigateTo(NavigationDirection.Left, updateSelection, shouldDoExtendedSelection);
                 return true;
             }
             else
