@@ -894,9 +894,6 @@ namespace DevComponents.WPF.Controls
         {
             // Row selection is allowed in Row mode, and in CellOrRowHeader mode only while no
             // cells are selected, so rows and cells are never selected together.
-            if (SelectionMode == SelectionMode.None) 
-                return false;
-
             if (SelectionUnit == AdvGridSelectionUnit.Row)
                 return true;
 
@@ -912,8 +909,6 @@ namespace DevComponents.WPF.Controls
         {
             // The mirror of the row rule: in CellOrRowHeader mode a cell can join the selection
             // only while no rows are selected.
-            if (SelectionMode == SelectionMode.None) return false;
-
             if (SelectionUnit == AdvGridSelectionUnit.Cell)
                 return true;
 
@@ -1103,7 +1098,7 @@ namespace DevComponents.WPF.Controls
                 OnAutoGeneratingColumn(args);
                 // A handler that marks the event handled leaves the column out.
                 if (!args.Handled)
-                    columnDefinitions.Add(col);
+                    columnDefinitions.Add(args.ColumnDefinition);
             }
 
             // When every column is left out or no properties exist, the existing definitions are
@@ -1133,7 +1128,7 @@ namespace DevComponents.WPF.Controls
                     var args = new AutoGeneratingColumnEventArgs(AutoGeneratingColumnEvent, col, column, this);
                     OnAutoGeneratingColumn(args);
                     if (!args.Handled)
-                        columnDefinitions.Add(col);
+                        columnDefinitions.Add(args.ColumnDefinition);
                 }
             }
 

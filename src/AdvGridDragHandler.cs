@@ -59,7 +59,7 @@ namespace DevComponents.WPF.Controls
                 // Only with more than one selected row does the drag carry the whole selection.
                 // Otherwise it carries just the row under the pointer, even if that row is not
                 // selected.
-                if (SourceRow.ParentTable.SelectionMode != SelectionMode.None && SourceRow.ParentTable.SelectedItems.Count > 1)
+                if (SourceRow.ParentTable.SelectedItems.Count > 1)
                     return SourceRow.ParentTable.SelectedItems.ToList();
                 return SourceRow.Item;
             }

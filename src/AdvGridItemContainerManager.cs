@@ -293,7 +293,7 @@ namespace DevComponents.WPF.Controls
                         newlyCreatedCount++;
                     // Pinned rows are skipped here and count neither toward the scroll extent nor
                     // toward the height.
-                    if (row.Pin != RowPinLocation.None)
+                    if (row.Pin != RowPin.NotPinned)
                         continue;
                     if(alternationCount > 1)
                     {
@@ -441,7 +441,7 @@ namespace DevComponents.WPF.Controls
 
                 if(row != null)
                 {
-                    if(row.Pin != RowPinLocation.None)
+                    if(row.Pin != RowPin.NotPinned)
                         continue;
                     if(elem.Visibility!=Visibility.Collapsed)
                     {

@@ -870,6 +870,8 @@ namespace DevComponents.WPF.Controls
                 this.Dispatcher.BeginInvoke(new Action(HandoffEditDataForNewItem), DispatcherPriority.ContextIdle);
             }
 
+            if (ParentGrid.RowDetailsShowMode == AdvGridRowDetailsShowMode.ShowAll)
+                IsDetailsSectionOpen = true;
             OnConnecting();
             IsConnected = true;
             IsConnecting = false;

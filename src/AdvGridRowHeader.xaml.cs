@@ -74,7 +74,7 @@ namespace DevComponents.WPF.Controls
         protected override Size MeasureOverride(Size constraint)
         {
             Size constraintSize = base.MeasureOverride(constraint);
-            if (constraintSize.Width > Row.ParentGrid.RowHeaderWidth && Row.ParentGrid.AutoSetRowHeaderWidth)
+            if (!(constraintSize.Width <= Row.ParentGrid.RowHeaderWidth) && Row.ParentGrid.AutoSetRowHeaderWidth)
                 Row.ParentGrid.RegisterRowHeaderWidth(constraintSize.Width);
             else
                 constraintSize.Width = Row.ParentGrid.RowHeaderWidth;
