@@ -1476,7 +1476,7 @@ namespace DevComponents.WPF.Controls {
                 }
                 if (propGridVisualStyle == null) {
                     // there is no PropertyGridOffice2010Style yet, add it
-                    propGridVisualStyle = new PropertyGridOffice2010Style(office2010SkinColor);
+                    propGridVisualStyle = new PropertyGridOffice2010Style(office2010SkinColor, false);
                     // add it at the end so it comes after the PropertyGridVisualStyleDictionary, that way it overrides
                     // the colors and styles defined in the PropertyGridVisualStyleDictionary
                     parentDictionary.MergedDictionaries.Add(propGridVisualStyle);
@@ -1490,7 +1490,7 @@ namespace DevComponents.WPF.Controls {
                 }
                 if (propGridVisualStyle == null) {
                     // there is no PropertyGridVS2010Style yet, add it
-                    propGridVisualStyle = new PropertyGridVS2010Style();
+                    propGridVisualStyle = new PropertyGridVS2010Style(false);
                     // add it at the end so it comes after the PropertyGridVisualStyleDictionary, that way it overrides
                     // the colors and styles defined in the PropertyGridVisualStyleDictionary
                     parentDictionary.MergedDictionaries.Add(propGridVisualStyle);

@@ -19,6 +19,14 @@ namespace DevComponents.WPF.Controls {
             obj.SetValue(ExpanderProperty, value);
         }
 
+        /// <summary>
+        /// Gets the expander, or the manager that replaced it once attached; XAML needs this accessor.
+        /// </summary>
+        public static object GetExpander(Control obj)
+        {
+            return obj.GetValue(ExpanderProperty);
+        }
+
         public static readonly DependencyProperty ExpanderProperty =
             DependencyProperty.RegisterAttached("Expander",
                                                 typeof(object),

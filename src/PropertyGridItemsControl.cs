@@ -145,7 +145,7 @@ namespace DevComponents.WPF.Controls
 
 		protected override void OnGotFocus(RoutedEventArgs e)
 		{
-			if (_SelectedItem != null)
+			if (_SelectedItem != null && e.OriginalSource == this)
 			{
 				// Focus that reaches the list goes on to the selected row, so keyboard input lands
 				// there and not on the list itself.

@@ -24,7 +24,7 @@ namespace DevComponents.WPF.Controls
 		///</summary>
 		public static readonly ComponentResourceKey BlackSkinKey = new ComponentResourceKey(typeof(PropertyGridOffice2010Style), "BlackSkinKey");
 		private VisualStylesDictionary _CommonStyles = null;
-		private Office2010SkinColor _SkinColor = Office2010SkinColor.Blue;
+		private Office2010SkinColor _SkinColor = Office2010SkinColor.None;
 
 
 		///<summary>
