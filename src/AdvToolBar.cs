@@ -193,8 +193,7 @@ namespace DevComponents.WPF.Controls
         }
         /// <summary>
         /// PopupButton containers get the DropDownButtonStyleKey style as a dynamic resource
-        /// reference, so a theme change restyles them. The check compares exact types, so
-        /// subclasses of PopupButton are not matched.
+        /// reference, so a theme change restyles them.
         /// </summary>
         protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
         {
@@ -203,7 +202,7 @@ namespace DevComponents.WPF.Controls
             ComponentResourceKey key = null;
             Type t = element.GetType();
 
-            if (t == typeof(PopupButton))
+            if (element is PopupButton)
             {
                 key = DropDownButtonStyleKey;
             }

@@ -193,19 +193,19 @@ namespace DevComponents.WPF.Controls
             if (_Orientation == Orientation.Vertical)
             {
                 _Rect.Width = this.Width;
-                // A Width of 0 (or NaN, which fails the test) means no explicit size, so the
+                // A Width of 0 or NaN means no explicit size, so the
                 // reference or adorned element's rendered size is used instead.
-                if (_Rect.Width == 0)
+                if (!(_Rect.Width > 0))
                     _Rect.Width = ReferenceElement != null ? ReferenceElement.RenderSize.Width : AdornedElement.RenderSize.Width;
             }
             else
             {
                 _Rect.Height = this.Height;
-                if (_Rect.Height == 0)
+                if (!(_Rect.Height > 0))
                     _Rect.Height = ReferenceElement != null ? ReferenceElement.RenderSize.Height : AdornedElement.RenderSize.Height;
             }
 
-            if (Mode == InsertionAdornerMode.Default || Mode == InsertionAdornerMode.InsertBefore)
+            if (Mode != InsertionAdornerMode.InsertInto)
             {
                 _Rect.Fill = InsertionBrush;
                 _Rect.StrokeThickness = 0;
@@ -235,13 +235,13 @@ namespace DevComponents.WPF.Controls
                 if (_Orientation == Orientation.Vertical)
                 {
                     _Rect.Height = this.Height;
-                    if (_Rect.Height == 0)
+                    if (!(_Rect.Height > 0))
                         _Rect.Height = ReferenceElement != null ? ReferenceElement.RenderSize.Height : AdornedElement.RenderSize.Height;
                 }
                 else
                 {
                     _Rect.Width = this.Width;
-                    if (_Rect.Width == 0)
+                    if (!(_Rect.Width > 0))
                         _Rect.Width = ReferenceElement != null ? ReferenceElement.RenderSize.Width : AdornedElement.RenderSize.Width;
                 }
 

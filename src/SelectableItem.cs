@@ -308,12 +308,12 @@ namespace DevComponents.WPF.Controls
         {
             if (ToggleIsSelectedOnClick)
             {
-                IsSelected = !IsSelected;
+                SetCurrentValue(IsSelectedProperty, !IsSelected);
                 return true;
             }
             if (!IsSelected)
             {
-                IsSelected = true;
+                SetCurrentValue(IsSelectedProperty, true);
                 return true;
             }
             return false;
