@@ -882,6 +882,8 @@ namespace DevComponents.WPF.Controls
                 definitionProperty = ColumnDefinition.AllowColumnResizeProperty;
             else if (collectionProperty == DoubleClickHeaderGridlineSizesToContentProperty)
                 definitionProperty = ColumnDefinition.DoubleClickHeaderGridlineSizesToContentProperty;
+            else if (collectionProperty == ContextMenuOptionsProperty)
+                definitionProperty = ColumnDefinition.ContextMenuOptionsProperty;
 
             if (definitionProperty == null)
                 return;

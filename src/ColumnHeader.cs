@@ -132,9 +132,9 @@ namespace DevComponents.WPF.Controls
         /// <summary>
         /// Gets or sets the parameter to pass to the command. This is a dependency property.
         /// </summary>
-        public System.Windows.Input.ICommand CommandParameter
+        public object CommandParameter
         {
-            get { return (System.Windows.Input.ICommand)GetValue(CommandParameterProperty); }
+            get { return GetValue(CommandParameterProperty); }
             set { SetCurrentValue(CommandParameterProperty, value); }
         }
 

@@ -682,7 +682,7 @@ namespace DevComponents.WPF.Controls
                     int indexInParent = columnDefinition1.IndexInParent - 1;
                     if (indexInParent >= 0)
                     {
-                        columnDefinition = this.ColumnDefinition.ParentCollection[indexInParent];
+                        columnDefinition = this.ColumnDefinition.ParentCollection.InternalColumns[indexInParent];
                         break;
                     }
                     else
@@ -698,9 +698,9 @@ namespace DevComponents.WPF.Controls
                 {
                     columnDefinition = this.ColumnDefinition;
                     int num = columnDefinition.IndexInParent + 1;
-                    if (num < this.ColumnDefinition.ParentCollection.Count)
+                    if (num < this.ColumnDefinition.ParentCollection.InternalColumns.Count)
                     {
-                        columnDefinition1 = this.ColumnDefinition.ParentCollection[num];
+                        columnDefinition1 = this.ColumnDefinition.ParentCollection.InternalColumns[num];
                     }
                     break;
                 }

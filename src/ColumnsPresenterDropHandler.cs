@@ -28,7 +28,7 @@ namespace DevComponents.WPF.Controls
             UIElement element;
             Dock dock;
 
-            int newIndex = GetInsertionIndex(mousePosition, out point, out element, out dock);
+            int newIndex = GetInsertionIndex(mousePosition, out point, out element, out dock) - this.ColumnsPresenter.ColumnDefinitions.FixedColumns.Count;
             // Moving a column to the left is refused when the column at the insertion point is
             // locked, so a column cannot be dropped in front of locked columns; moving right is
             // not checked here.
@@ -51,7 +51,7 @@ namespace DevComponents.WPF.Controls
             // that started on this presenter reorder.
             if (!SourceIsGroupPanel)
             {
-                int newIndex = GetInsertionIndex(mousePosition);
+                int newIndex = GetInsertionIndex(mousePosition) - this.ColumnsPresenter.ColumnDefinitions.FixedColumns.Count;
                 ColumnDefinition col = (ColumnDefinition)ActiveDragHandler.Data;
                 // Assigning ColumnIndex is what performs the move; the presenter is expected to
                 // re-lay out its columns from this value.
