@@ -13,6 +13,9 @@ namespace DevComponents.WPF.Controls
     /// </summary>
     public class ItemsControlDropHandler : DropHandler
     {
+        private AutoScrollHelper _AutoScrollHelper;
+        private ScrollViewer _ScrollHost;
+
         #region Protected Properties
 
         /// <summary>
@@ -26,6 +29,34 @@ namespace DevComponents.WPF.Controls
         #endregion
 
         #region Drop Handler Overrides
+
+        /// <summary>
+        /// Stops the auto-scrolling started by the drag.
+        /// </summary>
+        protected override void OnDragComplete()
+        {
+            if (_AutoScrollHelper != null && _AutoScrollHelper.IsScrolling)
+                _AutoScrollHelper.Stop();
+            base.OnDragComplete();
+        }
+
+        /// <summary>
+        /// Scrolls the control's ScrollViewer while the pointer is within one item of its edges.
+        /// </summary>
+        protected override bool DoScroll(Point mousePosition)
+        {
+            if (_AutoScrollHelper == null)
+            {
+                _ScrollHost = ItemsControl.GetFirstDescendent<ScrollViewer>();
+                if (_ScrollHost == null)
+                    return false;
+                _AutoScrollHelper = new AutoScrollHelper(_ScrollHost, ItemsOrientation);
+            }
+
+            FrameworkElement container = GetContainerAt(mousePosition) ?? GetNearestContainer(mousePosition);
+            double size = container == null ? 0d : (ItemsOrientation == Orientation.Horizontal ? container.ActualWidth : container.ActualHeight);
+            return _AutoScrollHelper.DoScroll(DropTarget.TranslatePoint(mousePosition, _ScrollHost), size);
+        }
 
         /// <summary>
         /// The data can be dropped when the items can be changed and, for a typed source list,
