@@ -7,6 +7,11 @@ namespace DevComponents.WPF.Controls
     /// </summary>
     public class ChromelessWindow : Window
     {
+        static ChromelessWindow()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(ChromelessWindow), new FrameworkPropertyMetadata(typeof(ChromelessWindow)));
+        }
+
         /// <summary>
         /// Initializes new instance of the ChromelessWindow class.
         /// </summary>
