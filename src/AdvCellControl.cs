@@ -140,9 +140,6 @@ namespace DevComponents.WPF.Controls
             private set { SetValue(_CellDefinitionPropertyKey, value); }
         }
 
-        public static readonly DependencyProperty ClickModeProperty =
-            AdvRowControl.ClickModeProperty.AddOwner(typeof(AdvCellControl));
-
         public ClickMode ClickMode
         {
             get { return (ClickMode)GetValue(ClickModeProperty); }
@@ -259,6 +256,11 @@ namespace DevComponents.WPF.Controls
 
         public static readonly DependencyProperty SelectOnHandledMouseEventProperty =
             DependencyProperty.Register("SelectOnHandledMouseEvent", typeof(bool), typeof(AdvCellControl), new UIPropertyMetadata(true));
+
+        // Declared after the IsSelected, IsSelectable and SelectOnHandledMouseEvent properties: reading
+        // AdvRowControl here runs its static initializer, which adds itself as owner of those three.
+        public static readonly DependencyProperty ClickModeProperty =
+            AdvRowControl.ClickModeProperty.AddOwner(typeof(AdvCellControl));
 
         [System.ComponentModel.Browsable(true), Description("Determines whether the cell should be selected in the case where the mouse down event is marked as Handled at the time it is recieved."), Category("Behavior")]
         public bool SelectOnHandledMouseEvent
