@@ -1088,6 +1088,7 @@ namespace DevComponents.WPF.Controls
                 // EditorSettings, which makes it editable regardless.
                 var isEditable = IsByRowEditingEnabled;
                 var editor = (EditorSettings)prop.GetCustomAttributes(typeof(EditorSettings), true).FirstOrDefault();
+                if (editor != null && editor.PropertyType == null) editor.PropertyType = prop.PropertyType;
 
                 if (editor != null)
                     isEditable = true;

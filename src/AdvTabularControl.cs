@@ -1637,6 +1637,13 @@ namespace DevComponents.WPF.Controls
             if (_SelectionSyncCount > 0 || selected == known)
                 return;
 
+            // The cell updates its column's list only after this call, so the list is brought in
+            // line here first; FinishSelectionChange reads it.
+            if (selected)
+                cell.CellDefinition.SelectedCellRowItems.Add(cell.ParentRow.Item);
+            else
+                cell.CellDefinition.SelectedCellRowItems.Remove(cell.ParentRow.Item);
+
             if (selected)
             {
                 if (SelectionMode == System.Windows.Controls.SelectionMode.Single)

@@ -69,6 +69,18 @@ namespace DevComponents.WPF.Controls
             if (!_SpecialHandled) base.OnPreviewKeyDown(e);
         }
 
+        protected override void OnGotKeyboardFocus(KeyboardFocusChangedEventArgs e)
+        {
+            base.OnGotKeyboardFocus(e);
+            // The text typed to start the edit (EditingContentControl.BeginEdit) replaces the
+            // value once, with the caret after it.
+            var editor = TemplatedParent as EditingContentControl;
+            if (editor == null || editor.InitialText == null) return;
+            SetCurrentValue(TextProperty, editor.InitialText);
+            editor.ClearValue(EditingContentControl.InitialTextProperty);
+            CaretIndex = Text.Length;
+        }
+
         protected override bool HandlesScrolling
         {
             // Returning true keeps enclosing ScrollViewers from handling scroll keys for this box.

@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Input;
 
 namespace DevComponents.WPF.Controls
@@ -14,6 +15,19 @@ namespace DevComponents.WPF.Controls
         private static readonly RoutedCommand _MoveCommand = new RoutedCommand("Move", typeof(WindowCommands));
         private static readonly RoutedCommand _RestoreCommand = new RoutedCommand("Restore", typeof(WindowCommands));
         private static readonly RoutedCommand _SizeCommand = new RoutedCommand("Size", typeof(WindowCommands));
+        private static readonly RoutedCommand _DragMoveCommand = new RoutedCommand("DragMove", typeof(WindowCommands));
+
+        static WindowCommands()
+        {
+            // A caption press moves the window under the pointer, as a native caption does.
+            // MoveCommand's SC_MOVE starts the keyboard move instead, which first puts the
+            // pointer on the middle of the window's top edge.
+            CommandManager.RegisterClassCommandBinding(typeof(Window), new CommandBinding(_DragMoveCommand, (s, e) =>
+            {
+                if (Mouse.LeftButton == MouseButtonState.Pressed)
+                    ((Window)s).DragMove();
+            }));
+        }
 
         public static RoutedCommand CloseCommand { get { return _CloseCommand; } }
         public static RoutedCommand MaximizeCommand { get { return _MaximizeCommand; } }
@@ -21,5 +35,6 @@ namespace DevComponents.WPF.Controls
         public static RoutedCommand MoveCommand { get { return _MoveCommand; } }
         public static RoutedCommand RestoreCommand { get { return _RestoreCommand; } }
         public static RoutedCommand SizeCommand { get { return _SizeCommand; } }
+        public static RoutedCommand DragMoveCommand { get { return _DragMoveCommand; } }
     }
 }
