@@ -142,57 +142,21 @@ namespace DevComponents.WPF.Controls
                 return EditingContentControl.DefaultDateEditorStyleKey;
             if (type == typeof(TimeSpan))
                 return EditingContentControl.DefaultTimeOfDayEditorStyleKey;
-            if (IsNumeric(type))
+            if (type.IsNumeric())
                 return EditingContentControl.DefaultNumericEditorStyleKey;
             if (type == typeof(string) || type.IsPrimitive || type.IsValueType)
                 return null;
 
             if (typeof(IEnumerable).IsAssignableFrom(type))
             {
-                var itemType = GetItemType(type);
-                itemType = itemType != null ? Nullable.GetUnderlyingType(itemType) ?? itemType : null;
-                if (itemType != null && (itemType.IsPrimitive || itemType.IsEnum || itemType == typeof(string) || itemType == typeof(decimal) || itemType == typeof(DateTime)))
+                var itemType = type.GetCollectionMemberType();
+                itemType = Nullable.GetUnderlyingType(itemType) ?? itemType;
+                if ((itemType.IsPrimitive || itemType.IsEnum || itemType == typeof(string) || itemType == typeof(decimal) || itemType == typeof(DateTime)))
                     return EditingContentControl.DefaultPrimitiveTypeCollectionEditorStyleKey;
                 return EditingContentControl.DefaultCollectionEditorStyleKey;
             }
 
             return EditingContentControl.DefaultDataFormEditorStyleKey;
-        }
-        #endregion
-
-        #region Private Methods
-
-        private static bool IsNumeric(Type type)
-        {
-            switch (Type.GetTypeCode(type))
-            {
-                case TypeCode.Byte:
-                case TypeCode.SByte:
-                case TypeCode.Int16:
-                case TypeCode.UInt16:
-                case TypeCode.Int32:
-                case TypeCode.UInt32:
-                case TypeCode.Int64:
-                case TypeCode.UInt64:
-                case TypeCode.Single:
-                case TypeCode.Double:
-                case TypeCode.Decimal:
-                    return !type.IsEnum;
-                default:
-                    return false;
-            }
-        }
-
-        private static Type GetItemType(Type collectionType)
-        {
-            if (collectionType.IsArray)
-                return collectionType.GetElementType();
-            foreach (var i in collectionType.GetInterfaces())
-            {
-                if (i.IsGenericType && i.GetGenericTypeDefinition() == typeof(System.Collections.Generic.IEnumerable<>))
-                    return i.GetGenericArguments()[0];
-            }
-            return null;
         }
         #endregion
 
