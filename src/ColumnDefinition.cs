@@ -898,6 +898,8 @@ namespace DevComponents.WPF.Controls
 
             if (EditorSettings == null && property != null)
                 EditorSettings = property.Attributes.OfType<EditorSettings>().FirstOrDefault() ?? EditorSettingsFactory.GetSettings(property.PropertyType);
+            if (EditorSettings != null && EditorSettings.PropertyType == null && property != null)
+                EditorSettings.PropertyType = property.PropertyType;
         }
 
         /// <summary>
