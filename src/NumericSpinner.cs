@@ -344,7 +344,7 @@ namespace DevComponents.WPF.Controls
                             var text = (string)v;
                             var valueType = (Type)s.GetValue(ValueTypeProperty);
                             if (valueType != null)
-                                v = text.ToNumber(valueType);
+                                v = text.ToNumber(valueType) ?? v;
                             else
                             {
                                 // With no ValueType the text is tried as a double, and on success
@@ -806,10 +806,12 @@ namespace DevComponents.WPF.Controls
         {
             if (string.IsNullOrWhiteSpace(text))
             {
-                // Empty text sets null for nullable types; otherwise the local value is cleared,
-                // so Value returns to its default or a binding.
+                // Empty text sets null for nullable types; otherwise Value returns to its
+                // binding's value, or to its default when it is not bound.
                 if (_IsNullable)
                     Value = null;
+                else if (GetBindingExpression(ValueProperty) != null)
+                    GetBindingExpression(ValueProperty).UpdateTarget();
                 else
                     ClearValue(ValueProperty);
             }

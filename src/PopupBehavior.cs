@@ -433,7 +433,7 @@ namespace DevComponents.WPF.Controls
                 // StaysOpen is cleared on every click, ending any StaysOpen period set earlier by
                 // OpenPopup or by a key press.
                 Popup.StaysOpen = false;
-                if (doClose) Popup.IsOpen = false;
+                if (doClose) Popup.SetCurrentValue(Popup.IsOpenProperty, false);
             }
 
             private void PopupChild_KeyDown(object sender, KeyEventArgs e)
@@ -458,7 +458,7 @@ namespace DevComponents.WPF.Controls
                     // its child go away.
                     Popup.Dispatcher.BeginInvoke((Action)(() =>
                        {
-                           Popup.IsOpen = false;
+                           Popup.SetCurrentValue(Popup.IsOpenProperty, false);
                        }));
                 }
                 else

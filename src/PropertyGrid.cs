@@ -1033,7 +1033,7 @@ namespace DevComponents.WPF.Controls {
             if (IsLoaded) {
                 bool waited = false;
                 for (int i = 0; i < PropertyItemsControl.Items.Count; i++) {
-                    var item = PropertyItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as PropertyGridItem;
+                    var item = PropertyItemsControl.ItemContainerGenerator.ContainerFromItem(PropertyItemsControl.Items[i]) as PropertyGridItem;
                     if (item == null) {
                         if (waitForContainersToLoad && !waited) {
                             waited = true;
@@ -1041,7 +1041,7 @@ namespace DevComponents.WPF.Controls {
                             // container generation can run. Other queued work, including input,
                             // may run during this call.
                             DispatcherHelper.WaitForPriority(DispatcherPriority.ContextIdle);
-                            item = PropertyItemsControl.ItemContainerGenerator.ContainerFromIndex(i) as PropertyGridItem;
+                            item = PropertyItemsControl.ItemContainerGenerator.ContainerFromItem(PropertyItemsControl.Items[i]) as PropertyGridItem;
                         }
                     }
                     if (item != null)
@@ -1077,7 +1077,7 @@ namespace DevComponents.WPF.Controls {
             var startingIndex = PropertyItemsControl.Items.IndexOf(reference.Property);
             var lastGridItem = reference;
             while (startingIndex < PropertyItemsControl.Items.Count - 1) {
-                var nextGridItem = PropertyItemsControl.ItemContainerGenerator.ContainerFromIndex(startingIndex + 1) as PropertyGridItem;
+                var nextGridItem = PropertyItemsControl.ItemContainerGenerator.ContainerFromItem(PropertyItemsControl.Items[startingIndex + 1]) as PropertyGridItem;
                 // Rows that have not been realised are stepped over, so the row returned can be
                 // null when the category ends with rows that are not realised.
                 if (nextGridItem != null && nextGridItem.Property.Category != reference.Property.Category)

@@ -443,14 +443,14 @@ namespace DevComponents.WPF.Controls
             if (e.Key == Key.Return || e.Key == Key.Return)
             {
                 if (_Popup != null && _Popup.IsOpen)
-                    _Popup.IsOpen = false;
+                    _Popup.SetCurrentValue(Popup.IsOpenProperty, false);
                 CommitPendingChanges();
                 e.Handled = true;
             }
             else if (e.Key == Key.Escape)
             {
                 if (_Popup != null && _Popup.IsOpen)
-                    _Popup.IsOpen = false;
+                    _Popup.SetCurrentValue(Popup.IsOpenProperty, false);
                 ClearPendingChanges();                
                 OnEditEscaped();
                 e.Handled = true;
@@ -711,7 +711,7 @@ namespace DevComponents.WPF.Controls
                 // Vertical scrolling closes the popup only when it comes from outside any
                 // PropertyGridEditor, so scrolling a list inside the popup doesn't close it.
                 if (((DependencyObject)e.OriginalSource).GetVisualParent<PropertyGridEditor>() == null)
-                    _Popup.IsOpen = false;
+                    _Popup.SetCurrentValue(Popup.IsOpenProperty, false);
             }
         }
 

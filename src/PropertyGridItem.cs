@@ -75,10 +75,14 @@ namespace DevComponents.WPF.Controls
         #endregion
 
         #region Public Properties
+        /// <summary>
+        /// Gets or sets whether the row is selected. The setter uses SetCurrentValue, so the default style's
+        /// two-way binding to PropertyGridProperty.IsSelected stays in force.
+        /// </summary>
         public bool IsSelected
         {
             get { return (bool)GetValue(IsSelectedProperty); }
-            set { SetValue(IsSelectedProperty, value); }
+            set { SetCurrentValue(IsSelectedProperty, value); }
         }
 
         /// <summary>
@@ -146,6 +150,13 @@ namespace DevComponents.WPF.Controls
             // The editor gets the style its descriptor stands for before its own template is applied.
             if (Editor != null && Property != null && Property.EditorDescriptor.EditorStyleKey != null)
                 Editor.SetResourceReference(StyleProperty, Property.EditorDescriptor.EditorStyleKey);
+
+            // The grid gives its item context menu only to the row realised when the selection changed, so a
+            // row created later for the selected property (the initial selection, or rows rebuilt by a filter
+            // or sort) takes the menu here.
+            if (IsSelected && HeaderPresenter != null && HeaderPresenter.ContextMenu == null && ParentPropertyGrid != null &&
+                ParentPropertyGrid.SelectedProperty == Property)
+                HeaderPresenter.ContextMenu = ParentPropertyGrid.PropertyItemContextMenu;
         }
 
         /// <summary>

@@ -236,7 +236,7 @@ namespace DevComponents.WPF.Controls
 			var nameWidth = 0d;
 			for (var index = 0; index < Items.Count; index++)
 			{
-				var container = ItemContainerGenerator.ContainerFromIndex(index) as PropertyGridItem;
+				var container = ItemContainerGenerator.ContainerFromItem(Items[index]) as PropertyGridItem;
 				// If any row has no generated container, the method stops and leaves
 				// GridLinePosition as it was. A partial maximum is never applied.
 				if (container == null)

@@ -10,7 +10,7 @@ namespace DevComponents.WPF.Controls
     /// the value of a parent property (a sub property). Reading and writing Value goes to those objects.
     /// Derive from it, with a parameterless constructor, for custom rows (see PropertyDefinition.PropertyGridPropertyType).
     /// </summary>
-    public class PropertyGridProperty : INotifyPropertyChanged
+    public class PropertyGridProperty : INotifyPropertyChanged, IDataErrorInfo
     {
         #region Private Fields
         private object _Value;
@@ -312,6 +312,37 @@ namespace DevComponents.WPF.Controls
         public ICommand ResetCommand
         {
             get { return _ResetCommand ?? (_ResetCommand = new ResetPropertyCommand(this)); }
+        }
+        #endregion
+
+        #region IDataErrorInfo
+        /// <summary>
+        /// Gets the error of the row as a whole; the errors are reported for Value.
+        /// </summary>
+        string IDataErrorInfo.Error
+        {
+            get { return null; }
+        }
+
+        /// <summary>
+        /// For Value, gets the error the selected object(s) report through IDataErrorInfo for the property, so
+        /// the editor's binding (ValidatesOnDataErrors) shows it.
+        /// </summary>
+        string IDataErrorInfo.this[string columnName]
+        {
+            get
+            {
+                if (columnName != "Value" || Property == null)
+                    return null;
+                foreach (object target in GetTargets())
+                {
+                    var info = target as IDataErrorInfo;
+                    string error = info != null ? info[Property.Name] : null;
+                    if (!string.IsNullOrEmpty(error))
+                        return error;
+                }
+                return null;
+            }
         }
         #endregion
 

@@ -335,14 +335,15 @@ using System.Windows.Input;
                 }
 
                 // Selecting an item pushes its value back into Value, which in turn deselects the
-                // others in HandleValueChanged.
+                // others in HandleValueChanged. SetCurrentValue keeps a binding on Value that a
+                // template set, where SetValue would replace it.
                 item.PropertyChanged += (s, e) =>
                     {
                         if (e.PropertyName == "IsSelected")
                         {
                             var temp = (StaticMemberPickerValue)s;
                             if (temp.IsSelected)
-                                Value = temp.Value;
+                                SetCurrentValue(ValueProperty, temp.Value);
                         }
                     };
 
