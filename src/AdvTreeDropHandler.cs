@@ -268,8 +268,7 @@ namespace DevComponents.WPF.Controls
             var tree = Tree;
             var dropData = new DropData { MousePosition = mousePosition };
 
-            dropData.ReferenceNode = tree.HitTestForOne<AdvTreeNode>(mousePosition,
-                n => n.IsVisible && n.HitTestRow(tree.TranslatePoint(mousePosition, n)));
+            dropData.ReferenceNode = new HitTestHelper<AdvTreeNode>().FindOne(tree, mousePosition);
 
             if (dropData.ReferenceNode == null)
             {

@@ -1,36 +1,52 @@
 using System;
-using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 
 namespace DevComponents.WPF.Controls
 {
     /// <summary>
-    /// Finds the first visual descendant of type T under a point or crossed by a geometry.
+    /// Finds the element of type T under a point or crossed by a geometry, using WPF hit testing,
+    /// so hidden elements are skipped and rows answer through their own HitTestCore.
     /// </summary>
     public class HitTestHelper<T> where T : UIElement
     {
         /// <summary>
-        /// The first descendant of relativeTo (breadth-first) whose bounds contain position, given in
-        /// relativeTo's coordinates.
+        /// The nearest T at or above the topmost visual under position, given in relativeTo's
+        /// coordinates.
         /// </summary>
         public T FindOne(UIElement relativeTo, Point position, Predicate<T> condition = null)
         {
-            return relativeTo.HitTestForOne(position, condition);
+            return FindOne(relativeTo, new PointHitTestParameters(position), condition);
         }
 
         /// <summary>
-        /// The first descendant of relativeTo (breadth-first) whose bounds meet geometry, given in
-        /// relativeTo's coordinates. A geometry without area, such as a line, counts by its outline.
+        /// The nearest T at or above the topmost visual that meets geometry, given in relativeTo's
+        /// coordinates. A geometry without area, such as a line, counts by its outline.
         /// </summary>
         public T FindOne(UIElement relativeTo, Geometry geometry, Predicate<T> condition = null)
         {
             Geometry area = Geometry.Combine(geometry, geometry.GetWidenedPathGeometry(new Pen(Brushes.Black, 1)), GeometryCombineMode.Union, null);
-            return relativeTo.GetVisuals(condition).FirstOrDefault(hit =>
+            return FindOne(relativeTo, new GeometryHitTestParameters(area), condition);
+        }
+
+        private static T FindOne(UIElement relativeTo, HitTestParameters parameters, Predicate<T> condition)
+        {
+            T found = null;
+            VisualTreeHelper.HitTest(relativeTo, null, result =>
             {
-                Rect bounds = hit.TransformToAncestor(relativeTo).TransformBounds(new Rect(hit.RenderSize));
-                return new RectangleGeometry(bounds).FillContainsWithDetail(area) != IntersectionDetail.Empty;
-            });
+                // Walks up from the hit to relativeTo; the first T that passes the condition wins.
+                for (DependencyObject d = result.VisualHit; d != null && d != relativeTo; d = VisualTreeHelper.GetParent(d))
+                {
+                    T match = d as T;
+                    if (match != null && (condition == null || condition(match)))
+                    {
+                        found = match;
+                        return HitTestResultBehavior.Stop;
+                    }
+                }
+                return HitTestResultBehavior.Continue;
+            }, parameters);
+            return found;
         }
     }
 }
