@@ -94,6 +94,9 @@ namespace DevComponents.WPF.Controls
                 return;
             if (cell != null && cell.ParentRow != row)
                 cell = null;
+            // Keyboard navigation starts from the focused cell's column.
+            if (cell != null && cell.CellDefinition != null)
+                cell.CellDefinition.ParentCollection.FocusedColumn = cell.CellDefinition;
             SetActive(row, cell);
         }
 

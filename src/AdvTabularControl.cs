@@ -185,34 +185,6 @@ namespace DevComponents.WPF.Controls
         }
 
         /// <summary>
-        /// Identifies the RowEditEnding routed event.
-        /// </summary>
-        public static readonly RoutedEvent RowEditEndingEvent = EventManager.RegisterRoutedEvent("RowEditEnding", RoutingStrategy.Bubble, typeof(EventHandler<EditEndingEventArgs>), typeof(AdvTabularControl));
-
-        /// <summary>
-        /// Occurs before a row edit is committed or cancelled.
-        /// </summary>
-        public event EventHandler<EditEndingEventArgs> RowEditEnding
-        {
-            add { AddHandler(RowEditEndingEvent, value); }
-            remove { RemoveHandler(RowEditEndingEvent, value); }
-        }
-
-        /// <summary>
-        /// Identifies the RowEditCommitted routed event.
-        /// </summary>
-        public static readonly RoutedEvent RowEditCommittedEvent = EventManager.RegisterRoutedEvent("RowEditCommitted", RoutingStrategy.Bubble, typeof(EventHandler<CommitEditEventArgs>), typeof(AdvTabularControl));
-
-        /// <summary>
-        /// Occurs when a row edit has been committed.
-        /// </summary>
-        public event EventHandler<CommitEditEventArgs> RowEditCommitted
-        {
-            add { AddHandler(RowEditCommittedEvent, value); }
-            remove { RemoveHandler(RowEditCommittedEvent, value); }
-        }
-
-        /// <summary>
         /// Identifies the InitializingNewItem routed event.
         /// </summary>
         public static readonly RoutedEvent InitializingNewItemEvent = EventManager.RegisterRoutedEvent("InitializingNewItem", RoutingStrategy.Bubble, typeof(EventHandler<InitializingNewItemEventArgs>), typeof(AdvTabularControl));
