@@ -445,7 +445,7 @@ namespace DevComponents.WPF.Controls
             if (_ActiveDragHandler.ActiveDropHandler != null)
             {
                 // Entering the current target again leaves its handler and visual cue as they are.
-                if (_ActiveDragHandler.ActiveDropHandler.DropTarget == e.Source)
+                if (_ActiveDragHandler.ActiveDropHandler.DropTarget == dropTarget)
                     return;
 
                 DropHandler dropHandler = DropHandler.GetDropHandlerFor(dropTarget, _ActiveDragHandler);
@@ -456,6 +456,9 @@ namespace DevComponents.WPF.Controls
                     _ActiveDragHandler.ActiveDropHandler.Abort();
                     _ActiveDragHandler.ActiveDropHandler = dropHandler;
                 }
+                // A handler that is not adopted is aborted, so its event handlers leave the target.
+                else if (dropHandler != null && dropHandler != _ActiveDragHandler.ActiveDropHandler)
+                    dropHandler.Abort();
             }
             else
             {

@@ -33,6 +33,28 @@ namespace DevComponents.WPF.Controls
         public Dock Side { get; set; }
 
         /// <summary>
+        /// Gets the storyboard that brings the target view into the container.
+        /// </summary>
+        /// <param name="target">Target element.</param>
+        /// <param name="flags">Animation flags.</param>
+        /// <returns>The storyboard.</returns>
+        public Storyboard GetEnteringViewStoryboard(UIElement target, TransitionAnimationFlags flags = TransitionAnimationFlags.None)
+        {
+            return PrepareEnteringViewStoryboard(target, flags);
+        }
+
+        /// <summary>
+        /// Gets the storyboard that takes the target view out of the container.
+        /// </summary>
+        /// <param name="target">Target element.</param>
+        /// <param name="flags">Animation flags.</param>
+        /// <returns>The storyboard.</returns>
+        public Storyboard GetLeavingViewStoryboard(UIElement target, TransitionAnimationFlags flags = TransitionAnimationFlags.None)
+        {
+            return PrepareLeavingViewStoryboard(target, flags);
+        }
+
+        /// <summary>
         /// Creates the storyboard that brings the target view into the container.
         /// </summary>
         /// <param name="target">Target element.</param>
