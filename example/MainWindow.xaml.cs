@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using DevComponents.WPF.Controls;
@@ -27,10 +28,21 @@ namespace Example
         }
     }
 
-    public class Person
+    public class Person : INotifyPropertyChanged
     {
-        public string Name { get; set; }
-        public int Age { get; set; }
-        public int Stars { get; set; }
+        private string _Name;
+        private int _Age;
+        private int _Stars;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public string Name { get { return _Name; } set { _Name = value; OnPropertyChanged("Name"); } }
+        public int Age { get { return _Age; } set { _Age = value; OnPropertyChanged("Age"); } }
+        public int Stars { get { return _Stars; } set { _Stars = value; OnPropertyChanged("Stars"); } }
+
+        private void OnPropertyChanged(string name)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        }
     }
 }
