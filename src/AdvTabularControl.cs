@@ -1266,7 +1266,12 @@ namespace DevComponents.WPF.Controls
                 }
                 else
                 {
-                    foreach (var item in Items)
+                    // A tree selects its flattened rows, under the same rules as ExtendSelection.
+                    var items = this is AdvTree
+                        ? ((TabularControlItemContainerManager)ItemContainerManager).GetContainerSequence(0, LogicalExtent - 1)
+                            .Where(r => r != null && r.Item != null && r.IsSelectable && CanAddtoCurrentSelection(r)).Select(r => r.Item).ToList()
+                        : Items.Cast<object>();
+                    foreach (var item in items)
                     {
                         if (item != CollectionView.NewItemPlaceholder && !(item is CollectionViewGroup) && !SelectedItems.Contains(item))
                             SelectedItems.Add(item);

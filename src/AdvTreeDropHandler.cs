@@ -103,8 +103,13 @@ namespace DevComponents.WPF.Controls
                     }
                     else
                     {
-                        // The item moves from another parent, so it leaves that parent first.
-                        Tree.Remove(o);
+                        // The item moves from another parent, so it leaves that parent's items
+                        // first; the tree's Remove would move the active node and the selection.
+                        var node = Tree.ContainerFromItem(o, false) as AdvTreeNode;
+                        var oldItems = node == null ? null : node.ParentNode != null ? node.ParentNode.Items : Tree.Items;
+                        if (oldItems != null && oldItems.CanRemove)
+                            oldItems.Remove(o);
+                        Detach(o);
                         items.Insert(insertAt, o);
                     }
                     ++insertAt;
@@ -113,7 +118,10 @@ namespace DevComponents.WPF.Controls
             else
             {
                 foreach (object o in list)
+                {
+                    Detach(o);
                     items.Insert(insertAt++, o);
+                }
             }
 
             if (dropData.InsertMode == InsertionAdornerMode.InsertInto && dropData.ReferenceNode != null)
@@ -217,6 +225,19 @@ namespace DevComponents.WPF.Controls
         #endregion
 
         #region Private Methods
+
+        /// <summary>
+        /// Takes a node that is its own item out of the panel that still holds it (the source tree
+        /// realized it, or parked it when its old parent's items dropped it), so that the items it
+        /// is inserted into can make it their logical child.
+        /// </summary>
+        private static void Detach(object item)
+        {
+            var node = item as AdvTreeNode;
+            var panel = node != null ? node.Parent as Panel : null;
+            if (panel != null)
+                panel.Children.Remove(node);
+        }
 
         private IList<object> GetDataList()
         {

@@ -625,7 +625,9 @@ namespace DevComponents.WPF.Controls
             if (e.Handled)
                 return;
 
-            CacheVirtualizedContainer(node);
+            // A node that is its own item can host no other item, so it is not cached for reuse.
+            if (node.Item != node)
+                CacheVirtualizedContainer(node);
 
             // While the item is still valid its IsChecked value is stored under the item, to be
             // restored when any container connects to it again; an invalid item has its record
@@ -1520,10 +1522,17 @@ namespace DevComponents.WPF.Controls
             AdvTreeNode child = (AdvTreeNode)containerManager.ContainerFromIndex(itemIndex, !IsVirtualizing, out newlyGenerated);
             if (child != null) return child;
 
-            child = (AdvTreeNode)containerManager.RecycleVirtualizedContainer(itemIndex);
-
-            if (child == null)
-                child = GetRecycledContainer(containerManager, itemIndex, availableHeight);
+            // A node that is its own item is realized as itself, never recycled for another item:
+            // it leaves the place where it was parked first.
+            AdvTreeNode ownItem = containerManager.ItemFromIndex(itemIndex) as AdvTreeNode;
+            if (ownItem != null)
+                containerManager.FreeVirtualizedContainer(ownItem);
+            else
+            {
+                child = (AdvTreeNode)containerManager.RecycleVirtualizedContainer(itemIndex);
+                if (child == null)
+                    child = GetRecycledContainer(containerManager, itemIndex, availableHeight);
+            }
             if (child == null)
                 child = (AdvTreeNode)containerManager.ContainerFromIndex(itemIndex, true);
 
