@@ -568,12 +568,12 @@ namespace DevComponents.WPF.Controls
 
             IsConnecting = true;
 
+            ParentRow = row;
+
             // The template is applied first because Editor and _IsTemplateApplied are needed by
             // the editor style and property bindings below.
             if (!_IsTemplateApplied)
                 ApplyTemplate();
-
-            ParentRow = row;
 
             if (DataContext != ParentRow.DataContext)
                 SetCurrentValue(System.Windows.FrameworkElement.DataContextProperty, ParentRow.DataContext);
@@ -1130,14 +1130,14 @@ namespace DevComponents.WPF.Controls
                 return;
 
             // The IsActiveChanged subscription is added on entering Selected or SelectedByColumn
-            // and removed only on Unselected. Coming back from SelectedInactive does not subscribe
+            // from Unselected and removed only on Unselected. Coming back from SelectedInactive does not subscribe
             // again, because the handler stayed attached while the cell was inactive, so it is
             // never attached twice.
             if (newSelectionState == CellSelectionState.Unselected)
                 ParentRow.ParentTable.IsActiveChanged -= HandleParentTableIsActiveChanged;
-            else if (newSelectionState == CellSelectionState.Selected && oldSelectionState != CellSelectionState.SelectedInactive)
+            else if (newSelectionState == CellSelectionState.Selected && oldSelectionState == CellSelectionState.Unselected)
                 ParentRow.ParentTable.IsActiveChanged += HandleParentTableIsActiveChanged;
-            else if (newSelectionState == CellSelectionState.SelectedByColumn && oldSelectionState != CellSelectionState.SelectedInactive)
+            else if (newSelectionState == CellSelectionState.SelectedByColumn && oldSelectionState == CellSelectionState.Unselected)
                 ParentRow.ParentTable.IsActiveChanged += HandleParentTableIsActiveChanged;
         }
 
