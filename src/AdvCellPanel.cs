@@ -110,6 +110,7 @@ namespace DevComponents.WPF.Controls
             double leftPinnedEdge = 0;
             double rightPinnedEdge = double.PositiveInfinity;
             double rightBoundary = 0;
+            bool rightBoundaryRead = false;
             bool subtractHorizontalOffset = false;
 
             AdvTabularControlPanel panel = ParentRow.ParentTable.ItemsHost as AdvTabularControlPanel;
@@ -124,10 +125,10 @@ namespace DevComponents.WPF.Controls
             {
                 cell.ClearValue(ClipProperty);
 
-                // Zero means no right-pinned cell has been placed yet, so the boundary is read
-                // only once. A boundary that really is zero would be read again for each cell.
-                if (rightBoundary == 0)
+                // The boundary is read only once, when the first right-pinned cell is placed.
+                if (!rightBoundaryRead)
                 {
+                    rightBoundaryRead = true;
                     rightBoundary = GetRightBoundary();
                     rect.X = rightBoundary;
                     if (!subtractHorizontalOffset)
@@ -141,7 +142,7 @@ namespace DevComponents.WPF.Controls
                 cell.Arrange(rect);
             }
 
-            if (rightBoundary != 0)
+            if (rightBoundaryRead)
                 rightPinnedEdge = rect.X - ParentRow.CellsColumnsPresenter.RightPinSeparatorWidth;
 
             rect.X = 0;
@@ -208,7 +209,10 @@ namespace DevComponents.WPF.Controls
                 // Cells scrolled under the left-pinned area are clipped from the left. For
                 // example, a cell at X 40 with a left edge of 100 shows only from 60 onward.
                 if (leftPinnedEdge > 0 && rect.X < leftPinnedEdge)
+                {
+                    clip.Width = Math.Max(0, clip.Width - (leftPinnedEdge - rect.Left));
                     clip.X = leftPinnedEdge - rect.Left;
+                }
 
                 if (clip.X > 0 || clip.Width < rect.Width)
                     cell.Clip = new RectangleGeometry(clip);
