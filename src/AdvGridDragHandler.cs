@@ -37,7 +37,7 @@ namespace DevComponents.WPF.Controls
             {
                 // A multi-row selection is a list, so each item is removed on its own. The list is
                 // a copy made by ToList, so removing items while iterating is allowed.
-                if (Data.GetType().IsEnumerable())
+                if (!ReferenceEquals(Data, SourceRow.Item) && Data.GetType().IsEnumerable())
                 {
                     var enumerator = (Data as System.Collections.IEnumerable);
                     foreach (dynamic item in enumerator)
