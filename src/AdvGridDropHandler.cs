@@ -104,9 +104,8 @@ namespace DevComponents.WPF.Controls
 
             if (dataIsList)
             {
-                // This cast assumes enumerable data also implements IList<object>; a plain
-                // IEnumerable or a list typed on a value type would fail here.
-                list = (IList<object>)Data;
+                // The enumerable data is copied into a list of objects, whatever its element type.
+                list = ((IEnumerable)Data).Cast<object>().ToList();
 
                 // We don't want to bother with the code in this method if there is no data.
                 if (list.Count == 0)
@@ -258,7 +257,7 @@ namespace DevComponents.WPF.Controls
         protected DropData GetDropData(Point mousePosition)
         {
             // Make sure we're not calculating multiple times for the same position.
-            if (_CurrentDropData != null && _CurrentDropData.MousePosition == mousePosition)
+            if (_CurrentDropData != null && _CurrentDropData.MousePosition == mousePosition && !_IsScrolling)
                 return _CurrentDropData;
 
             // The cache only matches on an exact point, so any mouse move recalculates.
