@@ -331,7 +331,7 @@ namespace DevComponents.WPF.Controls
                         layoutVerticalOffset -= containerHeight * (1 - heightThisItem);
                         fullItemsOnScreen += heightThisItem;
                         if (availableHeight < 0)
-                            fullItemsOnScreen -= heightThisItem * -availableHeight / containerHeight;
+                            fullItemsOnScreen -= -availableHeight / containerHeight;
                     }
                 }
                 else
