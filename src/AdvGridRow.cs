@@ -600,9 +600,9 @@ namespace DevComponents.WPF.Controls
 
         private void HandleShowDetailsCommandCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            // The command is only enabled while the details are closed. The Executed handler can
-            // still toggle them closed if it is invoked directly.
-            e.CanExecute = DetailsTemplate != null && IsDetailsSectionOpen == false;
+            // The command is enabled whenever there is a details template, so it can toggle the
+            // details both open and closed.
+            e.CanExecute = DetailsTemplate != null;
         }
 
         private void HandleIsDetailsSectionOpenChanged(bool newIsDetailsSectionOpen)
