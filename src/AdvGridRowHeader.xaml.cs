@@ -103,13 +103,8 @@ namespace DevComponents.WPF.Controls
 
             // Shows the focused state only when focus is inside the row and its item is the
             // table's active item.
-            Row.IsKeyboardFocusWithinChanged += (a, b) =>
-                {
-                    if (Row.IsKeyboardFocusWithin && Row.Item == Row.ParentTable.ActiveItem)
-                        VisualStateManager.GoToState(this, "RowFocused", true);
-                    else
-                        VisualStateManager.GoToState(this, "RowUnfocused", true);
-                };
+            Row.IsKeyboardFocusWithinChanged -= this.HandleRowKeyboardFocusWithinChanged;
+            Row.IsKeyboardFocusWithinChanged += this.HandleRowKeyboardFocusWithinChanged;
 
             this.GoToSelectionState(Row.SelectionState);
         }
@@ -191,6 +186,14 @@ namespace DevComponents.WPF.Controls
                 return;
             e.Handled = Row.DoSelectByClick();
             Row.Focus();
+        }
+
+        private void HandleRowKeyboardFocusWithinChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (Row.IsKeyboardFocusWithin && Row.Item == Row.ParentTable.ActiveItem)
+                VisualStateManager.GoToState(this, "RowFocused", true);
+            else
+                VisualStateManager.GoToState(this, "RowUnfocused", true);
         }
 
         private void HandleThumbDragDelta(object sender, DragDeltaEventArgs e)
