@@ -1193,10 +1193,10 @@ namespace DevComponents.WPF.Controls
 				DataContext = null;
 				VisualStateManager.GoToState(this, "DataLoading", true);
 			}
-			else if (item != this)
+			else if (Item != this)
 			{
-				SetValue(DataContextProperty, item);
-				ResolveIsSelectedOnConnection(item);
+				SetValue(DataContextProperty, Item);
+				ResolveIsSelectedOnConnection(Item);
 			}
 			EnsureSelectionState();
 
@@ -2270,7 +2270,7 @@ namespace DevComponents.WPF.Controls
 					newItem = ItemOwner.Items.CreateNewItemWithoutAdding(out canceled);
 					if (newItem != null && !canceled)
 					{
-						var ieo = window.Content as IEditableObject;
+						var ieo = newItem as IEditableObject;
 						if (ieo != null)
 							ieo.BeginEdit();
 
@@ -2425,7 +2425,7 @@ namespace DevComponents.WPF.Controls
 		/// <summary>
 		/// While the row is in any selected state, it listens to the table's IsActiveChanged so it
 		/// can switch between active and inactive visuals. The subscription is added only when
-		/// entering from Unselected or from another state's inactive variant, not when toggling
+		/// entering from Unselected, not when moving between selected states or toggling
 		/// active and inactive. It is removed when the row returns to Unselected.
 		/// </summary>
 		private void HandleSelectionStateChanged(RowSelectionState oldSelectionState, RowSelectionState newSelectionState)
@@ -2435,11 +2435,11 @@ namespace DevComponents.WPF.Controls
 
 			if (newSelectionState == RowSelectionState.Unselected)
 				ParentTable.IsActiveChanged -= HandleParentTableIsActiveChanged;
-			else if (newSelectionState == RowSelectionState.Selected && oldSelectionState != RowSelectionState.SelectedInactive)
+			else if (newSelectionState == RowSelectionState.Selected && oldSelectionState == RowSelectionState.Unselected)
 				ParentTable.IsActiveChanged += HandleParentTableIsActiveChanged;
-			else if (newSelectionState == RowSelectionState.CellSelectedWithin && oldSelectionState != RowSelectionState.CellSelectedWithinInactive)
+			else if (newSelectionState == RowSelectionState.CellSelectedWithin && oldSelectionState == RowSelectionState.Unselected)
 				ParentTable.IsActiveChanged += HandleParentTableIsActiveChanged;
-			else if (newSelectionState == RowSelectionState.AllColumnsSelected && oldSelectionState != RowSelectionState.AllColumnsSelectedInactive)
+			else if (newSelectionState == RowSelectionState.AllColumnsSelected && oldSelectionState == RowSelectionState.Unselected)
 				ParentTable.IsActiveChanged += HandleParentTableIsActiveChanged;
 		}
 
@@ -2503,6 +2503,7 @@ namespace DevComponents.WPF.Controls
 			if (collection.IsEditingItem)
 				collection.CommitEdit();
 
+			_CellEditHasBeenCommitted = false;
 			IsDirty = false;
 		}
 
@@ -2547,6 +2548,7 @@ namespace DevComponents.WPF.Controls
 			{
 				if (collection.IsEditingItem)
 					collection.CancelEdit();
+				_CellEditHasBeenCommitted = false;
 				IsEditing = false;
 				IsDirty = false;
 			}
