@@ -509,7 +509,7 @@ namespace DevComponents.WPF.Controls
                 delta = columnOffset + column.PixelWidth - hOffset - viewportW;
                 // This stops the scroll going past the extent. In that case the result is the
                 // largest scroll that still fits, extent minus offset minus viewport.
-                if (delta + hOffset + column.PixelWidth > extentW)
+                if (delta + hOffset + viewportW > extentW)
                     delta = extentW - hOffset - viewportW;
             }
 
