@@ -310,6 +310,7 @@ namespace DevComponents.WPF.Controls
         /// setter keep that membership in step.
         /// </summary>
         private ColumnDefinitionCollection _EffectiveColumnDefinitions;
+        private DispatcherOperation _ColumnedItemsAddOperation;
         internal ColumnDefinitionCollection EffectiveColumnDefinitions
         {
             get
@@ -325,6 +326,7 @@ namespace DevComponents.WPF.Controls
                 {
                     // The root Items are taken out of the old collection at once, so the old
                     // definitions stop laying out this tree before the new ones start.
+                    if (_ColumnedItemsAddOperation != null) _ColumnedItemsAddOperation.Abort();
                     _EffectiveColumnDefinitions.ColumnedItems.Remove(this.Items);
                 }
                 _EffectiveColumnDefinitions = value;
@@ -333,7 +335,7 @@ namespace DevComponents.WPF.Controls
                     // Adding to the new collection is queued at ContextIdle, so it runs after
                     // pending layout and input work; for that short time Items belongs to neither
                     // collection.
-                    this.Dispatcher.BeginInvoke(new Action<ItemsCollection>(_EffectiveColumnDefinitions.ColumnedItems.Add), DispatcherPriority.ContextIdle, this.Items);
+                    _ColumnedItemsAddOperation = this.Dispatcher.BeginInvoke(new Action<ItemsCollection>(_EffectiveColumnDefinitions.ColumnedItems.Add), DispatcherPriority.ContextIdle, this.Items);
                 }
             }
         }
@@ -569,10 +571,11 @@ namespace DevComponents.WPF.Controls
                 // processed.
                 this.Dispatcher.BeginInvoke((Action)delegate()
                 {
-                    // Treats the extent height as a row count, so extent minus one is the
-                    // flattened index of the last row; this matches content scrolling, where
-                    // offsets are in rows.
-                    AdvTreeNode node = GetNodeAt((int)ScrollViewer.ExtentHeight - 1, false);
+                    // With content scrolling the extent height is a row count, so extent minus one
+                    // is the flattened index of the last row; in pixel scrolling the row count
+                    // comes from the manager's full extent.
+                    int rowCount = ScrollViewer.CanContentScroll ? (int)ScrollViewer.ExtentHeight : (int)((AdvTreeItemContainerManager)this.ItemContainerManager).GetFullExtent(null);
+                    AdvTreeNode node = GetNodeAt(rowCount - 1, false);
                     if (node == null) return;
                     node.IsSelected = true;
                     node.Focus();
