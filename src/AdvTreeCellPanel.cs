@@ -138,10 +138,9 @@ namespace DevComponents.WPF.Controls
             // reasons keep the cached offset.
             if (e.Reason == ColumnRenderDataInvlidatedReason.ColumnPixelWidthChanged)
             {
-                // A null column means all widths may have changed. A virtualized first column is
-                // skipped because its indent is applied through the starting position adjustment
-                // instead.
-                if (e.Column == null || (IsFirstVisibleColumn(e.Column) && !e.Column.IsColumnVirtualized))
+                // A null column means all widths may have changed. The first visible column resets
+                // the offset whether or not it is virtualized, since both paths use the clamp.
+                if (e.Column == null || IsFirstVisibleColumn(e.Column))
                     ResetFirstCellOffset();
             }
         }
