@@ -1697,20 +1697,20 @@ namespace DevComponents.WPF.Controls
 
         private void CleanUpPostLayout()
         {
-            // Entries beyond VirtualizedNodeCacheSize are removed from the end, so the earliest
-            // cached nodes are the ones kept. A removed node still in a panel is freed by its
+            // Entries beyond VirtualizedNodeCacheSize are removed from the front, so the most
+            // recently cached nodes are the ones kept. A removed node still in a panel is freed by its
             // hosting manager, or removed from the panel directly when it has no manager or the
             // manager declines.
-            for (int index = _VirtualizedNodeCache.Count - 1; index >= VirtualizedNodeCacheSize; index--)
+            while (_VirtualizedNodeCache.Count > 0 && _VirtualizedNodeCache.Count > VirtualizedNodeCacheSize)
             {
-                AdvTreeNode child = _VirtualizedNodeCache[index];
+                AdvTreeNode child = _VirtualizedNodeCache[0];
                 if (child.Parent != null)
                 {
                     ItemContainerManager manager = GetHostingContainerManager(child);
                     if (manager == null || manager.FreeVirtualizedContainer(child) == false)
                         ((System.Windows.Controls.Panel)child.Parent).Children.Remove(child);
                 }
-                _VirtualizedNodeCache.RemoveAt(index);
+                _VirtualizedNodeCache.RemoveAt(0);
             }
         }
 
@@ -1833,8 +1833,9 @@ namespace DevComponents.WPF.Controls
                 ExpandedNodeRecord parentRecord;
                 if (GetRecordIfExists(parentNode, out parentRecord, out manager) == false)
                     return;
-                // Adding an item only changes how many child rows the parent contributes.
-                parentRecord.ChildCount = manager.ItemCount;
+                // Adding an item changes how many child rows the parent contributes and may shift
+                // the positions of expanded children.
+                RegisterItemsReset(parentNode);
             }
 
             public void RegisterItemMoved(AdvTreeNode parentNode)
@@ -1979,7 +1980,7 @@ namespace DevComponents.WPF.Controls
             {
                 if (node == null)
                 {
-                    record.ChildCount = _RootContainerManager.ItemCount;
+                    RegisterItemsReset(null);
                     return;
                 }
 
