@@ -116,10 +116,11 @@ namespace DevComponents.WPF.Controls
             // Reuses a GeometryGroup already in Clip and replaces any other kind of clip geometry.
             var geometryGroup = element.Clip as GeometryGroup;
             if (geometryGroup == null) element.Clip = geometryGroup = new GeometryGroup();
-            if (geometryGroup.Children.Count != 2)
+            if (geometryGroup.Children.Count != 2 || !(geometryGroup.Children[0] is EllipseGeometry) || !(geometryGroup.Children[1] is EllipseGeometry))
             {
                 // A GeometryGroup uses the EvenOdd fill rule by default, so the area inside the
                 // second ellipse is excluded and the clip becomes a ring.
+                geometryGroup.Children.Clear();
                 geometryGroup.Children.Add(new EllipseGeometry());
                 geometryGroup.Children.Add(new EllipseGeometry());
             }
