@@ -963,9 +963,9 @@ namespace DevComponents.WPF.Controls
                         else
                         {
                             level++;
-                            // The item count is read from the starting group, not searchGroup, so
-                            // descending stops only when the starting group is empty.
-                            if (group.ItemCount > 0)
+                            // The item count is read from searchGroup, so descending stops as
+                            // soon as the current group is empty.
+                            if (searchGroup.ItemCount > 0)
                                 searchGroup = searchGroup.Items[0] as CollectionViewGroup;
                             else
                                 searchGroup = null;
