@@ -588,7 +588,7 @@ namespace DevComponents.WPF.Controls
             }
             if (newPin == ColumnPin.None)
             {
-                VisualStateManager.GoToState(this, "NotPinned", true);
+                GoToPinState("NotPinned");
             }
             // Holds the last left-pinned presenter met in column order, which receives the
             // separator state after the loop.
