@@ -222,7 +222,8 @@ namespace DevComponents.WPF.Controls
         /// <summary>
         /// Identifies the <see cref="HeaderClickBehavior"/> property.
         /// </summary>
-        public static readonly DependencyProperty HeaderClickBehaviorProperty = ColumnDefinitionCollection.HeaderClickBehaviorProperty;
+        public static readonly DependencyProperty HeaderClickBehaviorProperty =
+            ColumnDefinitionCollection.HeaderClickBehaviorProperty.AddOwner(typeof(ColumnsPresenter));
 
         /// <summary>
         /// Identifies the <see cref="HeaderClickMode"/> property.
