@@ -288,6 +288,7 @@ namespace DevComponents.WPF.Controls
 					if (pinnedLeftColumnsRight > 0.0 && columnRect.X < pinnedLeftColumnsRight)
 					{
 						// Clip left of presenter
+						clipRect.Width = Math.Max(0, clipRect.Width - (pinnedLeftColumnsRight - columnRect.Left));
 						clipRect.X = pinnedLeftColumnsRight - columnRect.Left;
 					}
 
