@@ -856,7 +856,7 @@ namespace DevComponents.WPF.Controls
                             {
                                 // Accepts strings like "Red" or "Red, Blue"; an unknown name
                                 // leaves the selection unchanged.
-                                Enum enumValue = (Enum)Enum.Parse(this.EnumType, (string)value);
+                                Enum enumValue = (Enum)Enum.Parse(Nullable.GetUnderlyingType(enumType) ?? enumType, (string)value);
                                 // Values are compared as Int32, so an enum with a long base type
                                 // outside Int32 range would throw OverflowException here.
                                 i = Convert.ToInt32(enumValue);
@@ -956,7 +956,9 @@ namespace DevComponents.WPF.Controls
                 {
                     try
                     {
-                        valueInt = (int)Convert.ChangeType(currentValue, typeof(int));
+                        valueInt = currentValue is string
+                            ? Convert.ToInt32(Enum.Parse(Nullable.GetUnderlyingType(EnumType) ?? EnumType, (string)currentValue))
+                            : (int)Convert.ChangeType(currentValue, typeof(int));
                     }
                     catch
                     {
