@@ -261,7 +261,7 @@ namespace DevComponents.WPF.Controls
                 // empty, so it sorts before every row with a non-empty key.
                 if (String.Compare(sortString, this[i].SortString, StringComparison.Ordinal) < 0)
                 {
-                    base.Move(index, i);
+                    base.Move(index, i > index ? i - 1 : i);
                     return;
                 }
             }
@@ -309,7 +309,10 @@ namespace DevComponents.WPF.Controls
                 // SelectedObject is used only when no multi-selection is present.
                 raiseEvent = SetTargets(Grid.SelectedObjects);
                 if (Targets != null)
+                {
+                    raiseEvent |= SetTarget(null);
                     LoadPropertiesFromMultipleTargets();
+                }
                 else
                 {
                     // OR-ed in so a change to either the target list or the single target raises
@@ -691,11 +694,15 @@ namespace DevComponents.WPF.Controls
         private PropertyGridProperty GetDefaultProperty(System.Collections.IEnumerable targets)
         {
             PropertyGridProperty defaultProperty = null;
+            bool first = true;
             foreach (object target in targets)
             {
                 PropertyGridProperty property = GetDefaultProperty(target);
-                if (defaultProperty == null)
+                if (first)
+                {
                     defaultProperty = property;
+                    first = false;
+                }
                 else if (defaultProperty != property)
                 {
                     defaultProperty = null;
@@ -800,8 +807,9 @@ namespace DevComponents.WPF.Controls
             if (e.NewValue != null)
             {
                 control.SetBinding(_PossibleValuesInternalProperty, (System.Windows.Data.Binding)e.NewValue);
-                // Clearing the binding unhooks the handler; without that, setting a binding twice
-                // would subscribe twice.
+                // Clearing the binding unhooks the handler; any earlier hook is removed first so
+                // replacing the binding does not subscribe twice.
+                control.IsKeyboardFocusWithinChanged -= HandleEditingControlIsKeyboardFocusWithinChange;
                 control.IsKeyboardFocusWithinChanged += HandleEditingControlIsKeyboardFocusWithinChange;
             }
             else
