@@ -19,6 +19,8 @@ namespace DevComponents.WPF.Controls
         /// </summary>
         private static Dictionary<DispatcherOperation, Tuple<Dispatcher, Delegate>> _Schedualed;
 
+        private static readonly object _SchedualedLock = new object();
+
         #endregion
         #region Public Methods
 
@@ -65,22 +67,29 @@ namespace DevComponents.WPF.Controls
         /// <param name="args">Arguments to pass to method being invoked.</param>
         public static DispatcherOperation SchedualInvoke(this Dispatcher dispatcher, Delegate method, DispatcherPriority priority, params object[] args)
         {
-            if (_Schedualed == null)
-                _Schedualed = new Dictionary<DispatcherOperation, Tuple<Dispatcher, Delegate>>();
+            lock (_SchedualedLock)
+            {
+                if (_Schedualed == null)
+                    _Schedualed = new Dictionary<DispatcherOperation, Tuple<Dispatcher, Delegate>>();
 
-            // If this operation is already scheduled, don't schedule it again...
-            else if (_Schedualed.Values.Any(schedualed => schedualed.Item1 == dispatcher && schedualed.Item2 == method))
-                return null;
+                // If this operation is already scheduled, don't schedule it again...
+                else if (_Schedualed.Values.Any(schedualed => schedualed.Item1 == dispatcher && schedualed.Item2 == method))
+                    return null;
 
-            var op = dispatcher.BeginInvoke(method, priority, args);
-            // Completion takes the operation out of the table, letting the same method be
-            // scheduled again.
-            op.Completed += HandleOperationCompleted;
+                var op = dispatcher.BeginInvoke(method, priority, args);
+                // Completion or abort takes the operation out of the table, letting the same method be
+                // scheduled again.
+                op.Completed += HandleOperationCompleted;
+                op.Aborted += HandleOperationCompleted;
 
-            // Only reached once BeginInvoke has returned; it is recorded for duplicate checks.
-            _Schedualed[op] = new Tuple<Dispatcher, Delegate>(dispatcher, method);
+                if (op.Status == DispatcherOperationStatus.Completed || op.Status == DispatcherOperationStatus.Aborted)
+                    return op;
 
-            return op;
+                // Only reached once BeginInvoke has returned; it is recorded for duplicate checks.
+                _Schedualed[op] = new Tuple<Dispatcher, Delegate>(dispatcher, method);
+
+                return op;
+            }
         }
         #endregion
         #region Event Handlers
@@ -92,12 +101,18 @@ namespace DevComponents.WPF.Controls
         {
             var op = (DispatcherOperation)sender;
             op.Completed -= HandleOperationCompleted;
-            // Aborted operations never raise Completed, so their entries stay in the table and
-            // keep blocking that method.
-            _Schedualed.Remove(op);
+            op.Aborted -= HandleOperationCompleted;
+            // Called for both completed and aborted operations, so their entries leave the table.
+            lock (_SchedualedLock)
+            {
+                if (_Schedualed == null)
+                    return;
 
-            if (_Schedualed.Count == 0)
-                _Schedualed = null;
+                _Schedualed.Remove(op);
+
+                if (_Schedualed.Count == 0)
+                    _Schedualed = null;
+            }
         }
         #endregion
         #region Private Methods
