@@ -198,7 +198,8 @@ namespace DevComponents.WPF.Controls
                                                                                                                                     {
                                                                                                                                         // SetCurrentValue turns on AllowDrop without
                                                                                                                                         // replacing a local value or binding; setting the
-                                                                                                                                        // property back to false clears AllowDrop again.
+                                                                                                                                        // property back to false drops that value again, back
+                                                                                                                                        // to the application's own value or binding.
                                                                                                                                         element.SetCurrentValue(UIElement.AllowDropProperty, true);
                                                                                                                                         // Preview (tunnelling) DragEnter is used so that an
                                                                                                                                         // outer drop target receives the event before any
@@ -207,7 +208,7 @@ namespace DevComponents.WPF.Controls
                                                                                                                                     }
                                                                                                                                     else
                                                                                                                                     {
-                                                                                                                                        element.ClearValue(UIElement.AllowDropProperty);
+                                                                                                                                        element.InvalidateProperty(UIElement.AllowDropProperty);
                                                                                                                                         element.PreviewDragEnter -= DropTarget_DragEnter;
                                                                                                                                     }
                                                                                                                                 }));
