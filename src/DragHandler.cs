@@ -271,6 +271,7 @@ namespace DevComponents.WPF.Controls
                             _CurrentDragHandler.RemoveAdorner();
 
                         RemoveActiveWindowOrPopupEventHandlers(_ActiveWindowOrPopup);
+                        _ActiveWindowOrPopup.AllowDrop = _ActiveWindowAllowsDrop;
                         _ActiveWindowOrPopup = null;
                     }
                 }), DispatcherPriority.ContextIdle);
@@ -373,17 +374,24 @@ namespace DevComponents.WPF.Controls
                         WINDOWINFO rect = NativeMethods.GetWindowInfo(
                                 new WindowInteropHelper(dragSourceWindow).Handle);
 
-                        // The client rectangle comes from Win32 in device pixels and is assigned
-                        // as WPF units without conversion.
-                        _AdornerWindow.Left = rect.rcClient.Left;
-                        _AdornerWindow.Top = rect.rcClient.Top;
-                        _AdornerWindow.Width = rect.rcClient.Right - rect.rcClient.Left;
-                        _AdornerWindow.Height = rect.rcClient.Bottom - rect.rcClient.Top;
+                        // The client rectangle comes from Win32 in device pixels and is converted
+                        // to WPF units.
+                        PresentationSource source = PresentationSource.FromVisual(dragSourceWindow);
+                        System.Windows.Media.Matrix fromDevice = source != null && source.CompositionTarget != null
+                            ? source.CompositionTarget.TransformFromDevice : System.Windows.Media.Matrix.Identity;
+                        Point topLeft = fromDevice.Transform(new Point(rect.rcClient.Left, rect.rcClient.Top));
+                        Point bottomRight = fromDevice.Transform(new Point(rect.rcClient.Right, rect.rcClient.Bottom));
+                        _AdornerWindow.Left = topLeft.X;
+                        _AdornerWindow.Top = topLeft.Y;
+                        _AdornerWindow.Width = bottomRight.X - topLeft.X;
+                        _AdornerWindow.Height = bottomRight.Y - topLeft.Y;
                     }
                     else
                     {
                         // With no source window, no adorner window is shown and no timer starts,
-                        // but _AdornerWindow stays set.
+                        // so _AdornerWindow is closed and cleared and the preview is drawn in place.
+                        _AdornerWindow.Close();
+                        _AdornerWindow = null;
                         return;
                     }
                 }
