@@ -181,9 +181,9 @@ namespace DevComponents.WPF.Controls
 
         public virtual object ItemFromContainer(FrameworkElement container)
         {
-            // Falls back to the container itself when it has no DataContext, which covers items
-            // that are their own containers.
-            return container.DataContext ?? container;
+            // An item that is its own container is returned as is. Otherwise falls back to the
+            // container itself when it has no DataContext.
+            return Contains(container) ? container : (container.DataContext ?? container);
         }
 
         public virtual int IndexFromItem(object item)
@@ -458,7 +458,8 @@ namespace DevComponents.WPF.Controls
 
         internal bool VirtualizeContainer(int itemIndex, bool keepAlive)
         {
-            return VirtualizeContainer(ContainerFromIndex(itemIndex, false), itemIndex, keepAlive, false);
+            bool newlyCreated;
+            return VirtualizeContainer(ContainerFromActualIndex(itemIndex, false, out newlyCreated), itemIndex, keepAlive, false);
         }
 
         internal bool VirtualizeContainer(FrameworkElement container, int itemIndex, bool keepAlive, bool force = false, bool isItemInValid = false)
