@@ -37,7 +37,7 @@ namespace DevComponents.WPF.Controls
 
             if (bracketStart >= 0)
             {
-                var zero = format.IndexOf('0');
+                var zero = format.IndexOf('0', bracketStart);
 
                 // Composite mode is chosen only when a '0' lies between the first '{' and the
                 // first '}'. So "Total: {0:N2}" goes to string.Format, while "N2" or "{1}" does

@@ -42,6 +42,7 @@ namespace DevComponents.WPF.Controls.Tests
             WithCulture("en-US", () =>
             {
                 Assert.Equal("Total: 1,234.50", ((object)1234.5).ToString("Total: {0:N2}"));
+                Assert.Equal("Row 0 = 5", ((object)5).ToString("Row 0 = {0}"));
                 Assert.Equal("1,234.50", ((object)1234.5).ToString("N2"));
                 Assert.Null(((object)null).ToString("N2"));
             });
