@@ -152,9 +152,9 @@ namespace DevComponents.WPF.Controls
             for (int i = _Helpers.Count - 1; i >= 0; i--)
             {
                 WeakReference r = _Helpers[i];
-                if (r.IsAlive)
+                PopupToggleButtonHelper instance = (PopupToggleButtonHelper)r.Target;
+                if (instance != null)
                 {
-                    PopupToggleButtonHelper instance = (PopupToggleButtonHelper)r.Target;
                     if (instance.Popup == popup) helper = instance;
                 }
                 else _Helpers.Remove(r);
@@ -278,6 +278,12 @@ namespace DevComponents.WPF.Controls
                 {
                     Popup.Closed -= new EventHandler(Popup_Closed);
                     Popup.Opened -= new EventHandler(Popup_Opened);
+                    FrameworkElement child = Popup.Child as FrameworkElement;
+                    if (child != null)
+                    {
+                        child.RemoveHandler(FrameworkElement.MouseLeftButtonUpEvent, new RoutedEventHandler(PopupChild_MouseLeftButtonUp));
+                        child.RemoveHandler(FrameworkElement.KeyDownEvent, new KeyEventHandler(PopupChild_KeyDown));
+                    }
                 }
                 if (_ToggleButton != null)
                 {
@@ -319,9 +325,8 @@ namespace DevComponents.WPF.Controls
                 FrameworkElement child = Popup.Child as FrameworkElement;
                 if (child == null) return;
 
-                // Removes the handlers that Popup_Opened added, mirroring its CloseOnClick
-                // condition.
-                if (CloseOnClick) child.RemoveHandler(FrameworkElement.MouseLeftButtonUpEvent, new RoutedEventHandler(PopupChild_MouseLeftButtonUp));
+                // Removes the handlers that Popup_Opened added, whatever CloseOnClick is now.
+                child.RemoveHandler(FrameworkElement.MouseLeftButtonUpEvent, new RoutedEventHandler(PopupChild_MouseLeftButtonUp));
                 child.RemoveHandler(FrameworkElement.KeyDownEvent, new KeyEventHandler(PopupChild_KeyDown));
             }
 
