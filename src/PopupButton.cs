@@ -553,7 +553,7 @@ namespace DevComponents.WPF.Controls
             // Get access to the content of the Popup
             // We need to set placement of the Popup based on
             // the position of its content control
-            var popupContent = _Popup.Child as FrameworkElement;
+            var popupContent = _Popup != null ? _Popup.Child as FrameworkElement : null;
             if (popupContent == null)
                 return;
             // Offsets are reset from the user values each time, so the adjustments below do not
@@ -629,7 +629,7 @@ namespace DevComponents.WPF.Controls
 
             // If the content itself cannot take focus, the first focusable descendant gets it, so
             // keyboard input reaches the popup.
-            if (!popupContent.Focus()) {
+            if (!popupContent.IsKeyboardFocusWithin && !popupContent.Focus()) {
                 var focusable = popupContent.GetVisuals<FrameworkElement>().FirstOrDefault(e => e.Focusable);
                 if (focusable != null) focusable.Focus();
             }
