@@ -505,7 +505,7 @@ namespace DevComponents.WPF.Controls
                 if (IsDropDownOpen)
                 {
                     if (_ValueStringDirty)
-                        CommitPendingChanges();
+                        CommitPendingChanges(false);
                 }
                 return;
             }
@@ -544,7 +544,7 @@ namespace DevComponents.WPF.Controls
                     // In Release mode only an open popup is guarded. The button-up handler is
                     // registered with handledEventsToo so it still runs if the button marks the
                     // release handled.
-                    if (!_Popup.IsOpen)
+                    if (!_Popup.IsOpen || _Popup.StaysOpen)
                         return;
                     _Popup.StaysOpen = true;
                     AddHandler(UIElement.PreviewMouseLeftButtonUpEvent, new MouseButtonEventHandler(HandleButtonUpToResetPopupStaysOpen), true);
@@ -871,14 +871,17 @@ namespace DevComponents.WPF.Controls
                 _InRowContentControlHost.Template = InRowTemplate;
                 _InRowContentControlHost.Bind(ContentControl.ContentProperty, this, ValueProperty, BindingMode.TwoWay);
                 _InRowContentControlHost.Visibility = System.Windows.Visibility.Visible;
-                // This handler is added each time content is shown and is not removed. Mouse-downs
+                // This handler is attached at most once per host. Mouse-downs
                 // inside in-row content are marked handled so the row doesn't react to them.
-                _InRowContentControlHost.MouseDown += (s, e) =>
-                    {
-                        e.Handled = true;
-                    };
+                _InRowContentControlHost.MouseDown -= HandleInRowHostMouseDown;
+                _InRowContentControlHost.MouseDown += HandleInRowHostMouseDown;
             }
             GoToEditorState();
+        }
+
+        private static void HandleInRowHostMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            e.Handled = true;
         }
 
         private void SetToggleButtonIsThreeState()
@@ -1159,22 +1162,25 @@ namespace DevComponents.WPF.Controls
             }
         }
 
+        private void HandlePropertyValueChangedUpdateString(object sender, EventArgs e)
+        {
+            // If Value has been clean because property value has been reset to different value
+            // need to recopy value
+            BindingExpression beStr = GetBindingExpression(ValueStringProperty);
+            if (beStr != null && beStr.Status == BindingStatus.Active)
+                beStr.UpdateTarget();
+        }
+
         private void SetupValueBinding()
         {
             if (_ParentItem == null) return;
             PropertyGridProperty p = DataContext as PropertyGridProperty;
             if (p == null) return;
             // This handler re-reads the converted string whenever the property value changes
-            // elsewhere, so the edit box never shows stale text after a reset. It is added on
-            // every SetupValueBinding call and never removed.
-            p.ValueChanged += (a, b) =>
-                {
-                    // If Value has been clean because property value has been reset to different value
-                    // need to recopy value
-                    BindingExpression beStr = GetBindingExpression(ValueStringProperty);
-                    if (beStr != null && beStr.Status == BindingStatus.Active)
-                        beStr.UpdateTarget();
-                };
+            // elsewhere, so the edit box never shows stale text after a reset. It is attached
+            // at most once per property.
+            p.ValueChanged -= HandlePropertyValueChangedUpdateString;
+            p.ValueChanged += HandlePropertyValueChangedUpdateString;
             ValidationErrorNotificationType errorType = ErrorNotification;
             Binding strBinding = null;
             // The string binding is built when in-cell editing is on, or when nothing else has set
