@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -35,7 +36,10 @@ namespace DevComponents.WPF.Controls
 		/// Identifies the <see cref="MaxRating"/> dependency property.		
 		/// </summary>
 		public static readonly DependencyProperty MaxRatingProperty = DependencyProperty.Register("MaxRating", typeof(int), typeof(RatingControl),
-																		new UIPropertyMetadata(5));
+																		new UIPropertyMetadata(5, delegate(DependencyObject s, DependencyPropertyChangedEventArgs e)
+																		{
+																			s.CoerceValue(RatingProperty);
+																		}));
 
 
 		/// <summary>
@@ -393,6 +397,17 @@ namespace DevComponents.WPF.Controls
 		}
 
 		/// <summary>
+		/// Gets the RatingItem for each item, either the item itself or its generated container.
+		/// </summary>
+		private IEnumerable<RatingItem> GetRatingItems()
+		{
+			return this.Items.Cast<object>()
+				.Select(i => i as RatingItem ?? this.ItemContainerGenerator.ContainerFromItem(i) as RatingItem)
+				.Where(i => i != null)
+				.ToList();
+		}
+
+		/// <summary>
 		/// Handles the rating item selected.
 		/// </summary>
 		/// <param name="sender">The source of the event.</param>       
@@ -440,8 +455,8 @@ namespace DevComponents.WPF.Controls
 			// For an average of 3.4 the ceiling is 4, so items 1 to 4 show as AverageRated. Items
 			// 1 to 3 get fraction 1, and item 4 gets 1 - (4 - 3.4) = 0.4.
 			int averageCeiling = (int)Math.Ceiling(averageRating);
-			// Cast throws if any item in Items is not a RatingItem.
-			foreach (RatingItem item in this.Items.Cast<RatingItem>())
+			// Items with no RatingItem container generated yet are skipped.
+			foreach (RatingItem item in GetRatingItems())
 			{
 				if (item.Value <= averageCeiling)
 				{
@@ -471,7 +486,7 @@ namespace DevComponents.WPF.Controls
 		{
 			int userRating = this.Rating;
 
-			foreach (RatingItem item in this.Items.Cast<RatingItem>())
+			foreach (RatingItem item in GetRatingItems())
 			{
 				// Items with a Value up to and including the rating show as Rated.
 				if (item.Value <= userRating)
@@ -491,7 +506,7 @@ namespace DevComponents.WPF.Controls
 		/// <param name="rating">The rating.</param>
 		private void GoToPreviewState(int rating)
 		{
-			foreach (RatingItem item in this.Items.Cast<RatingItem>())
+			foreach (RatingItem item in GetRatingItems())
 			{
 				// The preview marks the hovered item and all items with lower values.
 				if (item.Value <= rating)
