@@ -53,6 +53,11 @@ namespace DevComponents.WPF.Controls
         {
             this.Loaded += delegate
             {
+                if (_ParentItemsControl != null)
+                {
+                    _ParentItemsControl.RemoveHandler(IsHighlightedChangedEvent, new RoutedEventHandler(HandleSiblingIsHighlightedChanged));
+                    _ParentItemsControl.AddHandler(IsHighlightedChangedEvent, new RoutedEventHandler(HandleSiblingIsHighlightedChanged));
+                }
                 Dispatcher.BeginInvoke((System.Action)(() =>
                 {
                     if (IsSelected)
@@ -60,6 +65,11 @@ namespace DevComponents.WPF.Controls
                     GoToIsHighlightedState(IsHighlighted);
                 }),
                 System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+            };
+            this.Unloaded += delegate
+            {
+                if (_ParentItemsControl != null)
+                    _ParentItemsControl.RemoveHandler(IsHighlightedChangedEvent, new RoutedEventHandler(HandleSiblingIsHighlightedChanged));
             };
         }
         #endregion
@@ -119,7 +129,11 @@ namespace DevComponents.WPF.Controls
 
             // The handler is added to the nearest ItemsControl ancestor, so every item hears its
             // siblings' IsHighlightedChanged events. This keeps at most one item in that control
-            // highlighted. Each new template application adds the handler again.
+            // highlighted. The handler on any previous parent is removed before it is added again.
+            if (_ParentItemsControl != null)
+                _ParentItemsControl.RemoveHandler(
+                    IsHighlightedChangedEvent,
+                    new RoutedEventHandler(HandleSiblingIsHighlightedChanged));
             _ParentItemsControl = this.GetVisualParent<ItemsControl>();
             if (_ParentItemsControl != null)
                 _ParentItemsControl.AddHandler(
