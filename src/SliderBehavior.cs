@@ -49,6 +49,8 @@ namespace DevComponents.WPF.Controls
 
         static void Slider_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
+            if (e.ChangedButton != MouseButton.Left)
+                return;
             UIElement originalSource = (UIElement)e.OriginalSource;
             // Clicks on the thumb are left to the slider's normal drag handling.
             bool isOnThumb = (null != originalSource.GetVisualParent<Thumb>(null, true));
