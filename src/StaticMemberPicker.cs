@@ -328,7 +328,7 @@ using System.Windows.Input;
 
                 // Marks the item matching the current Value while building, so a Value set before
                 // load is selected once the list exists.
-                if (item.Value.Equals(Value))
+                if (item.Value.Equals(Value) || (Value is string && item.Value.ToString() == (string)Value))
                 {
                     item.IsSelected = true;
                     ValueString = item.DisplayName;
