@@ -36,6 +36,8 @@ namespace DevComponents.WPF.Controls
                 }
                 else if (dict != null && dict.ContainsKey(property))
                     dict.Remove(property);
+                else if (dict == null && _StoredValues.ContainsKey(item))
+                    _StoredValues[item].Remove(property);
 
             }
             // When no property qualified, the whole record for the item is dropped, including
