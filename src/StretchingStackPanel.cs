@@ -105,15 +105,15 @@ namespace DevComponents.WPF.Controls
 			{
 				// Parent gave us unrestriced space, obviously we cannot do proper stretching in this case                
 				ItemsControl owner = (ItemsControl)ItemsControl.GetItemsOwner(this);
-				if (owner.MinWidth > 0)
+				if (owner != null && owner.MinWidth > 0)
 				{
 					// The owner's MinWidth is used as the width to fill in place of the unbounded
 					// width.
-					widthLeftForEachChild = (owner.MinWidth - width) / (childCount - itemsWithUndefinedWidth);
+					widthLeftForEachChild = Math.Max(0, (owner.MinWidth - width) / (childCount - itemsWithUndefinedWidth));
 				}
 				else if (Double.IsInfinity(availableSize.Height))
 				{
-					if (owner.MinHeight > 0)
+					if (owner != null && owner.MinHeight > 0)
 					{
 						// With no width limit, the owner's MinHeight bounds the height given to
 						// stretching children.
@@ -203,13 +203,13 @@ namespace DevComponents.WPF.Controls
 			{
 				// Parent gave us unrestriced space, obviously we cannot do proper stretching in this case                
 				ItemsControl owner = (ItemsControl)ItemsControl.GetItemsOwner(this);
-				if (owner.MinHeight > 0)
+				if (owner != null && owner.MinHeight > 0)
 				{
-					heightLeftForEachChild =   (owner.MinHeight - height) / (childCount - itemsWithUndefinedHeight);
+					heightLeftForEachChild = Math.Max(0, (owner.MinHeight - height) / (childCount - itemsWithUndefinedHeight));
 				}
 				else if (Double.IsInfinity(availableSize.Width))
 				{
-					if (owner.MinWidth > 0)
+					if (owner != null && owner.MinWidth > 0)
 					{
 						// With no height limit, the owner's MinWidth bounds the cross-axis width.
 						widthLeftForEachChild = owner.MinWidth;
