@@ -127,7 +127,7 @@ namespace DevComponents.WPF.Controls
                 numberType = Nullable.GetUnderlyingType(numberType);
             }
 
-            if (!string.IsNullOrEmpty(format))
+            if (!string.IsNullOrEmpty(format) && str != null)
                 str = TrimFormat(str, format);
 
             var typeCode = Type.GetTypeCode(numberType);
