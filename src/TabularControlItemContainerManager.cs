@@ -324,11 +324,11 @@ namespace DevComponents.WPF.Controls
         /// </param>
         protected override void OnContainerVirtualizing(ItemContainerEventArgs e)
         {
-            AdvRowControl row = (AdvRowControl)e.Container;
+            AdvRowControl row = e.Container as AdvRowControl;
 
             // Pinned rows must stay realized to stay on screen. Rows holding keyboard focus are
             // kept so that scrolling does not take focus away from them.
-            if (row.Pin != RowPin.NotPinned || row.IsKeyboardFocusWithin)
+            if (row != null && (row.Pin != RowPin.NotPinned || row.IsKeyboardFocusWithin))
                 e.Handled = true;
 
             if (!e.Handled)
