@@ -26,9 +26,9 @@ namespace DevComponents.WPF.Controls
             for (int i = _Helpers.Count - 1; i >= 0; i--)
             {
                 WeakReference reference = _Helpers[i];
-                if (reference.IsAlive)
+                IWeakElementHelper<T> iwh = (IWeakElementHelper<T>)reference.Target;
+                if (iwh != null)
                 {
-                    IWeakElementHelper<T> iwh = (IWeakElementHelper<T>)reference.Target;
                     if (iwh.Element.Equals(element)) return iwh;
                 }
                 else
