@@ -50,8 +50,14 @@ namespace DevComponents.WPF.Controls
                             continue;
                         }
                     }
+                    object target = handlerRef.Target;
+                    if(target == null)
+                    {
+                        _Handlers.Remove(handlerRef);
+                        continue;
+                    }
                     MethodInfo method = _Handlers[handlerRef];
-                    method.Invoke(handlerRef.Target, new object[] { sender, args });
+                    method.Invoke(target, new object[] { sender, args });
                 }
                 else
                 {
