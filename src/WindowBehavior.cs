@@ -77,8 +77,10 @@ namespace DevComponents.WPF.Controls
                         if (!double.IsNaN(minHeight))
                         {
                             // Once MinHeight is restored, auto height would shrink the window
-                            // back, so only width stays automatic.
-                            if (stc != SizeToContent.Manual)
+                            // back, so height is fixed: Height becomes Manual; from WidthAndHeight it becomes Width.
+                            if (stc == SizeToContent.Height)
+                                stc = SizeToContent.Manual;
+                            else if (stc == SizeToContent.WidthAndHeight)
                                 stc = SizeToContent.Width;
                             window.SetCurrentValue(FrameworkElement.MinHeightProperty, minHeight);
                         } 
@@ -86,11 +88,11 @@ namespace DevComponents.WPF.Controls
                         if (!double.IsNaN(minWidth))
                         {
                             // If the width minimum is also reset, both axes must be fixed, so
-                            // Width becomes Manual; from Height it becomes Width.
+                            // Width becomes Manual; from WidthAndHeight it becomes Height.
                             if (stc == SizeToContent.Width)
                                 stc = SizeToContent.Manual;
-                            else if (stc != SizeToContent.Manual)
-                                stc = SizeToContent.Width;
+                            else if (stc == SizeToContent.WidthAndHeight)
+                                stc = SizeToContent.Height;
 
                             window.SetCurrentValue(FrameworkElement.MinWidthProperty, minWidth);
                         }
