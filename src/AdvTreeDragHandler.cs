@@ -41,7 +41,7 @@ namespace DevComponents.WPF.Controls
                 return;
 
             AdvTree tree = SourceNode.ParentTree;
-            if (Data.GetType().IsEnumerable())
+            if (!ReferenceEquals(Data, SourceNode.Item) && Data.GetType().IsEnumerable())
             {
                 foreach (object item in ((System.Collections.IEnumerable)Data).Cast<object>().ToList())
                     tree.Remove(item);
