@@ -51,7 +51,7 @@ namespace DevComponents.WPF.Controls
             if (itemsControl == null || data == null)
                 return;
 
-            if (data.GetType().IsEnumerable())
+            if (data.GetType().IsEnumerable() && !itemsControl.Items.Contains(data))
             {
                 foreach (object item in ((IEnumerable)data).Cast<object>().ToList())
                     Remove(itemsControl, item);
