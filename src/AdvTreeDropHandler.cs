@@ -215,7 +215,7 @@ namespace DevComponents.WPF.Controls
         /// </summary>
         protected DropData GetDropData(Point mousePosition)
         {
-            if (_CurrentDropData != null && _CurrentDropData.MousePosition == mousePosition)
+            if (_CurrentDropData != null && _CurrentDropData.MousePosition == mousePosition && (_AutoScrollHelper == null || !_AutoScrollHelper.IsScrolling))
                 return _CurrentDropData;
 
             _CurrentDropData = CalculateDropData(mousePosition);
