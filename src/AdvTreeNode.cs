@@ -577,6 +577,7 @@ namespace DevComponents.WPF.Controls
         // Column set whose cells this node's child rows use. While a set is assigned, this node's
         // Items collection is registered in the set's ColumnedItems.
         private ColumnDefinitionCollection _EffectiveColumnDefinitions = null;
+        private DispatcherOperation _ColumnedItemsAddOperation;
         // The tree or ancestor node whose ColumnDefinitions supply this node's cells. The
         // ColumnsOwner setter keeps a ColumnDefinitionsChanged subscription on whichever owner is
         // current.
@@ -942,6 +943,7 @@ namespace DevComponents.WPF.Controls
                 {
                     // When the node leaves the old column set, its Items are removed from that
                     // set's ColumnedItems straight away.
+                    if (_ColumnedItemsAddOperation != null) _ColumnedItemsAddOperation.Abort();
                     _EffectiveColumnDefinitions.ColumnedItems.Remove(this.Items);
                 }
 
@@ -950,7 +952,7 @@ namespace DevComponents.WPF.Controls
                 {
                     // Joining the new set is not done inline. The Items collection is added to
                     // ColumnedItems through the dispatcher at Render priority.
-                    this.Dispatcher.BeginInvoke(new Action<ItemsCollection>(_EffectiveColumnDefinitions.ColumnedItems.Add),
+                    _ColumnedItemsAddOperation = this.Dispatcher.BeginInvoke(new Action<ItemsCollection>(_EffectiveColumnDefinitions.ColumnedItems.Add),
                         DispatcherPriority.Render,
                         this.Items);
                 }
