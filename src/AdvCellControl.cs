@@ -129,7 +129,7 @@ namespace DevComponents.WPF.Controls
             DependencyProperty.Register("BeginEditTriggerMode", typeof(BeginEditTriggerMode), typeof(AdvCellControl), new UIPropertyMetadata(BeginEditTriggerMode.ClickOrKeyDownSelected));
 
         private static readonly DependencyPropertyKey _CellDefinitionPropertyKey
-            = DependencyProperty.RegisterReadOnly("CellDefinition", typeof(ColumnDefinition), typeof(AdvCellControl), new UIPropertyMetadata((PropertyChangedCallback)null));
+            = DependencyProperty.RegisterReadOnly("CellDefinition", typeof(ColumnDefinition), typeof(AdvCellControl), new UIPropertyMetadata(null));
 
         public static readonly DependencyProperty CellDefinitionProperty
             = _CellDefinitionPropertyKey.DependencyProperty;
@@ -899,7 +899,7 @@ namespace DevComponents.WPF.Controls
                 else if (pos.X > _PivotCell.ParentRow.ParentTable.ViewportWidth)
                     pos.X = _PivotCell.ParentRow.ParentTable.ViewportWidth;
 
-                AdvCellControl cell = (AdvCellControl)content.HitTestForOne<AdvCellControl>(pos);
+                AdvCellControl cell = content.HitTestForOne<AdvCellControl>(pos);
                 if (cell != null)
                     _PivotCell.ParentRow.ParentTable.ExtendSelection(cell);
 

@@ -63,7 +63,7 @@ namespace DevComponents.WPF.Controls
     /// </summary>
     public static readonly DependencyProperty AlternationCountProperty =
         DependencyProperty.Register("AlternationCount", typeof(Int32), typeof(AdvGroupItem),
-                              new UIPropertyMetadata((Int32)(0)));
+                              new UIPropertyMetadata(0));
 
     /// <summary>
     /// Gets or sets the AlternationCount.
@@ -85,7 +85,7 @@ namespace DevComponents.WPF.Controls
     /// </summary>
     public static readonly DependencyProperty AlternationIndexProperty =
         DependencyProperty.Register("AlternationIndex", typeof(Int32), typeof(AdvGroupItem),
-                              new UIPropertyMetadata((Int32)(0)));
+                              new UIPropertyMetadata(0));
 
     /// <summary>
     /// Gets or sets the AlternationIndex.
@@ -188,7 +188,7 @@ namespace DevComponents.WPF.Controls
     /// </summary>
     public static readonly DependencyProperty IsExpandedProperty =
         DependencyProperty.Register("IsExpanded", typeof(bool), typeof(AdvGroupItem),
-                              new UIPropertyMetadata((Boolean)(true),
+                              new UIPropertyMetadata(true,
                               new PropertyChangedCallback((s, e) => { ((AdvGroupItem)s).OnIsExpandedChanged(); }))
                                 );
 
@@ -247,7 +247,7 @@ namespace DevComponents.WPF.Controls
     /// </summary>
     private static readonly DependencyPropertyKey _LevelPropertyKey =
         DependencyProperty.RegisterReadOnly("Level", typeof(Int32), typeof(AdvGroupItem),
-                                    new UIPropertyMetadata((Int32)0));
+                                    new UIPropertyMetadata(0));
     /// <summary>
     /// Identifies the <see cref="Level"/> dependency property.
     /// </summary>

@@ -245,12 +245,12 @@ namespace DevComponents.WPF.Controls
             // Changing the button's visibility alters the toolbar's size, so measure is redone
             // afterwards at Background priority, after the current layout pass has finished.
             this.Dispatcher.BeginInvoke(
-                (Action)(() =>
+                () =>
                         {
                             this.InvalidateMeasure();
                             this.UpdateLayout();
                         }
-                ),
+                ,
                 System.Windows.Threading.DispatcherPriority.Background,
                 new object[0]
             );

@@ -555,7 +555,7 @@ namespace DevComponents.WPF.Controls
                 ScrollViewer.ScrollToHome();
                 // The lookup is queued at ContextIdle so the scroll is processed and the first row
                 // can be realized before node 0 is fetched, selected and focused.
-                this.Dispatcher.BeginInvoke((Action)delegate()
+                this.Dispatcher.BeginInvoke(delegate()
                 {
                     AdvTreeNode node = GetNodeAt(0, false);
                     if (node == null) return;
@@ -569,12 +569,12 @@ namespace DevComponents.WPF.Controls
                 ScrollViewer.ScrollToEnd();
                 // Like Ctrl+Home, selection is deferred until after the scroll to the end has been
                 // processed.
-                this.Dispatcher.BeginInvoke((Action)delegate()
+                this.Dispatcher.BeginInvoke(delegate()
                 {
                     // With content scrolling the extent height is a row count, so extent minus one
                     // is the flattened index of the last row; in pixel scrolling the row count
                     // comes from the manager's full extent.
-                    int rowCount = ScrollViewer.CanContentScroll ? (int)ScrollViewer.ExtentHeight : (int)((AdvTreeItemContainerManager)this.ItemContainerManager).GetFullExtent(null);
+                    int rowCount = ScrollViewer.CanContentScroll ? (int)ScrollViewer.ExtentHeight : ((AdvTreeItemContainerManager)this.ItemContainerManager).GetFullExtent(null);
                     AdvTreeNode node = GetNodeAt(rowCount - 1, false);
                     if (node == null) return;
                     node.IsSelected = true;

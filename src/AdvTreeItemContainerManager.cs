@@ -821,7 +821,7 @@ namespace DevComponents.WPF.Controls
                 }
 
                 generate = true;
-                ItemContainerManager manager = returnValue == null ? (ItemContainerManager)this : returnValue.ItemContainerManager;
+                ItemContainerManager manager = returnValue == null ? this : returnValue.ItemContainerManager;
                 returnValue = (AdvTreeNode)manager.ContainerFromItem(tempNode.Item, true);
             }
 
@@ -893,7 +893,7 @@ namespace DevComponents.WPF.Controls
         {
             ItemContainerManager manager = parentNode != null
                                                ? parentNode.ItemContainerManager
-                                               : (ItemContainerManager)this;
+                                               : this;
             AdvTreeNode temp = null;
 
             int count = manager.ItemCount;
@@ -1720,7 +1720,7 @@ namespace DevComponents.WPF.Controls
             // manager.
             if (container.IsConnected == false)
                 return null;
-            return container.ParentNode == null ? (ItemContainerManager)this : container.ParentNode.ItemContainerManager;
+            return container.ParentNode == null ? this : container.ParentNode.ItemContainerManager;
         }
 
         #endregion

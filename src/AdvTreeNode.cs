@@ -1508,7 +1508,7 @@ namespace DevComponents.WPF.Controls
 
             IItemsControl parentItemControl = parentNode;
             if (parentNode == null)
-                parentItemControl = (IItemsControl)parentTree;
+                parentItemControl = parentTree;
 
             IItemsControl itemsControl = parentItemControl;
 
@@ -1830,7 +1830,7 @@ namespace DevComponents.WPF.Controls
         // tree and singular on a node.
         private void EnsureInheritedProperties(AdvTree parentTree, AdvTreeNode parentNode)
         {
-            IItemsControl itemsControl = (IItemsControl)parentNode;
+            IItemsControl itemsControl = parentNode;
             if (itemsControl == null)
                 itemsControl = parentTree;
 
@@ -3293,7 +3293,7 @@ namespace DevComponents.WPF.Controls
                 // Root lines are refreshed once the application is idle, when layout has settled.
                 // The adorner is checked again because it may have been dropped in the meantime,
                 // and the realized descendants' lines are refreshed as well.
-                this.Dispatcher.BeginInvoke((Action)(() =>
+                this.Dispatcher.BeginInvoke(() =>
                 {
                     if (this.RootLineAdorner != null)
                         this.RootLineAdorner.Refresh();
@@ -3302,7 +3302,7 @@ namespace DevComponents.WPF.Controls
                         if (childNode.RootLineAdorner != null)
                             childNode.RootLineAdorner.Refresh();
                     }
-                }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+                }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
             }
         }
 

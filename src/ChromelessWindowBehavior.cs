@@ -35,7 +35,7 @@ namespace DevComponents.WPF.Controls
         /// property back on reattaches that same instance instead of creating a second one.
         /// </summary>
         private static readonly DependencyProperty _ChromelessBehaviorProperty = DependencyProperty.RegisterAttached(
-           "_ChromelessBehavior", typeof(ChromelessWindowBehavior), typeof(ChromelessWindowBehavior), new FrameworkPropertyMetadata((PropertyChangedCallback)null));
+           "_ChromelessBehavior", typeof(ChromelessWindowBehavior), typeof(ChromelessWindowBehavior), new FrameworkPropertyMetadata(null));
 
         static ChromelessWindowBehavior()
         {
@@ -465,7 +465,7 @@ namespace DevComponents.WPF.Controls
             bool wasVisible = ModifyStyle(WS.VISIBLE, WS.OVERLAPPED);
 
             // Call default window procedure code to change the text or icon.
-            NativeMethods.DefWindowProc(_Hwnd, (WM)uMsg, wParam, lParam);
+            NativeMethods.DefWindowProc(_Hwnd, uMsg, wParam, lParam);
 
             // Re-enable redrawing if it was previously visible.
             if (wasVisible)

@@ -106,7 +106,7 @@ namespace DevComponents.WPF.Controls
                 // Coercion: a request to select is reduced to the current IsSelectable value, so a
                 // non-selectable column can never become selected; deselecting (false) always
                 // passes through unchanged.
-                return (bool)v ? (object)((ColumnPresenter)s).IsSelectable : v;
+                return (bool)v ? ((ColumnPresenter)s).IsSelectable : v;
             }
             ));
             ColumnPresenter.PinProperty = ColumnDefinition.PinProperty.AddOwner(typeof(ColumnPresenter), new UIPropertyMetadata((DependencyObject s, DependencyPropertyChangedEventArgs e) =>
@@ -715,36 +715,36 @@ namespace DevComponents.WPF.Controls
             {
                 return;
             }
-            if (change < (double)0)
+            if (change < 0)
             {
                 // Worked example: shrinking by 20 from a 40-pixel column gives 20, below the
                 // 30-pixel floor, so change becomes -10 and the width is pinned at 30; the
                 // neighbour then grows by only 10, keeping the total width constant.
                 double pixelWidth = columnDefinition.PixelWidth + change;
-                if (pixelWidth < (double)30)
+                if (pixelWidth < 30)
                 {
-                    change = change + ((double)30 - pixelWidth);
+                    change = change + (30 - pixelWidth);
                     pixelWidth = 30;
                 }
                 columnDefinition.UserSetPixelWidth(pixelWidth);
-                if (change < (double)0)
+                if (change < 0)
                 {
                     columnDefinition1.UserSetPixelWidth(columnDefinition1.PixelWidth - change);
                 }
             }
-            else if (change > (double)0)
+            else if (change > 0)
             {
                 // Mirror of the shrinking case: the neighbour gives up width down to 30 pixels,
                 // and only the width it actually gave up (the reduced change) is added to the left
                 // column, so the sum of the two widths never changes.
                 double num1 = columnDefinition1.PixelWidth - change;
-                if (num1 < (double)30)
+                if (num1 < 30)
                 {
-                    change = change - ((double)30 - num1);
+                    change = change - (30 - num1);
                     num1 = 30;
                 }
                 columnDefinition1.UserSetPixelWidth(num1);
-                if (change > (double)0)
+                if (change > 0)
                 {
                     columnDefinition.UserSetPixelWidth(columnDefinition.PixelWidth + change);
                 }

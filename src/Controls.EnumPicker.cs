@@ -126,7 +126,7 @@ namespace DevComponents.WPF.Controls
         [Browsable(true), Description("Gets or sets a list of values which are removed from the selection list. Can be a comma separated string, an enum value or a list of enum values."), Category("EnumPicker")]
         public object IgnoredValues
         {
-            get { return (object)GetValue(IgnoredValuesProperty); }
+            get { return GetValue(IgnoredValuesProperty); }
             set { SetCurrentValue(IgnoredValuesProperty, value); }
         }
         public static readonly DependencyProperty IgnoredValuesProperty = DependencyProperty.Register(

@@ -261,7 +261,7 @@ namespace DevComponents.WPF.Controls
                 // DragLeave also fires when the pointer moves between child elements. The cleanup
                 // is delayed to ContextIdle so that a following PreviewDragEnter or
                 // PreviewDragOver can clear the flag first and keep the window active.
-                _ActiveWindowOrPopup.Dispatcher.BeginInvoke((Action)(() =>
+                _ActiveWindowOrPopup.Dispatcher.BeginInvoke(() =>
                 {
                     if (_LeavingActiveWindowOrPopup && _CurrentDragHandler != null)
                     {
@@ -274,7 +274,7 @@ namespace DevComponents.WPF.Controls
                         _ActiveWindowOrPopup.AllowDrop = _ActiveWindowAllowsDrop;
                         _ActiveWindowOrPopup = null;
                     }
-                }), DispatcherPriority.ContextIdle);
+                }, DispatcherPriority.ContextIdle);
 
 
             }

@@ -501,7 +501,7 @@ namespace DevComponents.WPF.Controls
             {
                 // Ensure that inherited EditorSettings properties are applied
                 this.Dispatcher.BeginInvoke(
-                    (Action<EditorSettings>)EnsureInheritedEditorSettingsProperties,
+                    EnsureInheritedEditorSettingsProperties,
                     DispatcherPriority.Send,
                     this.EditorSettings);
 
@@ -820,7 +820,7 @@ namespace DevComponents.WPF.Controls
             // Focus is requested at ContextIdle so the editing template has been applied and
             // rendered before an element inside it is focused.
             if (newIsEditing && !this.IsKeyboardFocusWithin)
-                this.Dispatcher.BeginInvoke((Action)this.SetFocusInternal, DispatcherPriority.ContextIdle);
+                this.Dispatcher.BeginInvoke(this.SetFocusInternal, DispatcherPriority.ContextIdle);
             if (!newIsEditing)
             {
                 if (this.IsDropDownOpen)
@@ -899,14 +899,14 @@ namespace DevComponents.WPF.Controls
                 if (!this.IsInCellEditingEnabled)
                     this.IsEditing = false;
                 else
-                    this.Dispatcher.BeginInvoke((Action)this.SetFocusInternal, DispatcherPriority.ContextIdle);
+                    this.Dispatcher.BeginInvoke(this.SetFocusInternal, DispatcherPriority.ContextIdle);
 
                 if (this.CommitOnDropDownClosed && this.IsDirty)
                     this.CommitPendingChanges(false);
 
                 var contentStringBinding = GetBindingExpression(ContentStringProperty);
                 if (contentStringBinding != null)
-                    this.Dispatcher.BeginInvoke((Action)contentStringBinding.UpdateTarget, DispatcherPriority.ContextIdle);
+                    this.Dispatcher.BeginInvoke(contentStringBinding.UpdateTarget, DispatcherPriority.ContextIdle);
             }
         }
 
@@ -1297,7 +1297,7 @@ namespace DevComponents.WPF.Controls
             if (!this.IsInCellEditingEnabled)
                 this.IsEditing = false;
             else
-                this.Dispatcher.BeginInvoke((Action)SetFocusInternal);
+                this.Dispatcher.BeginInvoke(SetFocusInternal);
         }
 
         /// <summary>

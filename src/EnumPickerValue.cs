@@ -18,7 +18,7 @@ namespace DevComponents.WPF.Controls
         /// Convert.ChangeType goes through the enum's IConvertible, so it throws OverflowException
         /// when the underlying value does not fit in an int (e.g. large ulong members).
         /// </summary>
-        public int? IntegerValue { get { return (Value == null) ? (int?)null : (int)Convert.ChangeType(Value, typeof(int)); } }
+        public int? IntegerValue { get { return (Value == null) ? null : (int)Convert.ChangeType(Value, typeof(int)); } }
 
         private bool _IsSelected;
 

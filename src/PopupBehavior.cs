@@ -316,10 +316,10 @@ namespace DevComponents.WPF.Controls
                     // Focus is deferred through the dispatcher so it runs after the popup has
                     // finished closing. If the button cannot take focus, focus moves to the
                     // previous element instead.
-                    _ToggleButton.Dispatcher.BeginInvoke((Action)(() =>
+                    _ToggleButton.Dispatcher.BeginInvoke(() =>
                         {
                             if (!_ToggleButton.Focus()) _ToggleButton.MoveFocus(new TraversalRequest(FocusNavigationDirection.Previous));
-                        }));
+                        });
                 }
 
                 FrameworkElement child = Popup.Child as FrameworkElement;
@@ -461,10 +461,10 @@ namespace DevComponents.WPF.Controls
                     e.Handled = true;
                     // Closing is deferred so the key event finishes routing before the popup and
                     // its child go away.
-                    Popup.Dispatcher.BeginInvoke((Action)(() =>
+                    Popup.Dispatcher.BeginInvoke(() =>
                        {
                            Popup.SetCurrentValue(Popup.IsOpenProperty, false);
-                       }));
+                       });
                 }
                 else
                 {

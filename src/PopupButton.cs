@@ -91,7 +91,7 @@ namespace DevComponents.WPF.Controls
         /// </summary>
         public static readonly DependencyProperty HeaderProperty =
             DependencyProperty.Register("Header", typeof(object), typeof(PopupButton),
-            new PropertyMetadata((PropertyChangedCallback)null));
+            new PropertyMetadata(null));
         /// <summary>
         /// Gets or sets the content displayed in the Popup. This is a dependency property.
         /// </summary>
@@ -110,7 +110,7 @@ namespace DevComponents.WPF.Controls
         /// </summary>
         public static readonly DependencyProperty HeaderTemplateProperty =
             DependencyProperty.Register("HeaderTemplate", typeof(DataTemplate), typeof(PopupButton),
-            new PropertyMetadata((PropertyChangedCallback)null));
+            new PropertyMetadata(null));
         /// <summary>
         /// Gets or sets DataTemplate used to display content of the Popup.
         /// This is a dependency property.

@@ -511,7 +511,7 @@ namespace DevComponents.WPF.Controls {
         [Description("The object which the property grid is bound to and who's properties are being edited.")]
         public object SelectedObject {
             get {
-                return (object)GetValue(SelectedObjectProperty);
+                return GetValue(SelectedObjectProperty);
             }
             set {
                 SetValue(SelectedObjectProperty, value);
@@ -814,7 +814,7 @@ namespace DevComponents.WPF.Controls {
         #endregion
 
         #region VisualStyleProperty
-        public static readonly DependencyProperty VisualStyleProperty = DependencyProperty.Register("VisualStyle", typeof(VisualStyle), typeof(PropertyGrid), new PropertyMetadata(VisualStyle.Default, (s, e) => VisualStyleManager.SetVisualStyle((DependencyObject)s, (VisualStyle)e.NewValue)));
+        public static readonly DependencyProperty VisualStyleProperty = DependencyProperty.Register("VisualStyle", typeof(VisualStyle), typeof(PropertyGrid), new PropertyMetadata(VisualStyle.Default, (s, e) => VisualStyleManager.SetVisualStyle(s, (VisualStyle)e.NewValue)));
         /// <summary>
         /// Gets/sets the Visual Style
         /// </summary>
@@ -1425,7 +1425,7 @@ namespace DevComponents.WPF.Controls {
                 return;
             // The menu is attached to the header presenter when there is one, so right-clicking
             // the editor part of the row keeps whatever menu the editor has.
-            var menuTarget = (FrameworkElement)item.HeaderPresenter ?? item;
+            var menuTarget = item.HeaderPresenter ?? item;
             if (!clear) {
                 // A menu that is already set is never overwritten. The shared menu is placed only
                 // on rows that have none.

@@ -58,12 +58,12 @@ namespace DevComponents.WPF.Controls
                     _ParentItemsControl.RemoveHandler(IsHighlightedChangedEvent, new RoutedEventHandler(HandleSiblingIsHighlightedChanged));
                     _ParentItemsControl.AddHandler(IsHighlightedChangedEvent, new RoutedEventHandler(HandleSiblingIsHighlightedChanged));
                 }
-                Dispatcher.BeginInvoke((System.Action)(() =>
+                Dispatcher.BeginInvoke(() =>
                 {
                     if (IsSelected)
                         Focus();
                     GoToIsHighlightedState(IsHighlighted);
-                }),
+                },
                 System.Windows.Threading.DispatcherPriority.ApplicationIdle);
             };
             this.Unloaded += delegate

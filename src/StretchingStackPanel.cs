@@ -104,7 +104,7 @@ namespace DevComponents.WPF.Controls
 			if (Double.IsPositiveInfinity(widthLeftForEachChild))
 			{
 				// Parent gave us unrestriced space, obviously we cannot do proper stretching in this case                
-				ItemsControl owner = (ItemsControl)ItemsControl.GetItemsOwner(this);
+				ItemsControl owner = ItemsControl.GetItemsOwner(this);
 				if (owner != null && owner.MinWidth > 0)
 				{
 					// The owner's MinWidth is used as the width to fill in place of the unbounded
@@ -202,7 +202,7 @@ namespace DevComponents.WPF.Controls
 			if (Double.IsPositiveInfinity(heightLeftForEachChild))
 			{
 				// Parent gave us unrestriced space, obviously we cannot do proper stretching in this case                
-				ItemsControl owner = (ItemsControl)ItemsControl.GetItemsOwner(this);
+				ItemsControl owner = ItemsControl.GetItemsOwner(this);
 				if (owner != null && owner.MinHeight > 0)
 				{
 					heightLeftForEachChild = Math.Max(0, (owner.MinHeight - height) / (childCount - itemsWithUndefinedHeight));

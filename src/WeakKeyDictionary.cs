@@ -109,7 +109,7 @@ namespace DevComponents.WPF.Controls
         {
             // A null key is looked up via a fresh NullKey, which matches the stored null entry
             // because the comparer maps a null argument to key == NullKey.
-            get { return _InternalDictionary[key != null ? (object)key : WeakKey.NullKey]; }
+            get { return _InternalDictionary[key != null ? key : WeakKey.NullKey]; }
             set { _InternalDictionary[WeakKey.GetKey(key)] = value; }
         }
 
