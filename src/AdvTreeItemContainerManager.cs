@@ -1345,10 +1345,10 @@ namespace DevComponents.WPF.Controls
                     }
                     else
                     {
-                        int index2 = 0;
+                        int childAlternationIndex = 0;
                         sumContainerHeights += UpdateLayoutRecure_Virtualizing(child, childOffset, ref availableHeight,
                             availableHeightChange, ref layoutVerticalOffset, ref lastVisibleFlattennedIndex,
-                            child.AlternationCount, ref index2, stackingHeight);
+                            child.AlternationCount, ref childAlternationIndex, stackingHeight);
                     }
 
                     // Only the first expanded item can begin partway through; after it, every
@@ -1469,10 +1469,10 @@ namespace DevComponents.WPF.Controls
                     }
                     else
                     {
-                        int index2 = 0;
+                        int childAlternationIndex = 0;
                         visibleCount += UpdateLayoutRecure_NonVirtualizing(child, ref availableHeight,
                             ref logicalVerticalOffset, ref layoutVerticalOffset, ref extent,
-                            ref lastVisibleFlattennedIndex, ref sumContainerHeights, child.AlternationCount, ref index2, ref newItemCount);
+                            ref lastVisibleFlattennedIndex, ref sumContainerHeights, child.AlternationCount, ref childAlternationIndex, ref newItemCount);
                     }
                 }
             }
@@ -1498,9 +1498,9 @@ namespace DevComponents.WPF.Controls
             int count = manager.ItemCount;
             for (int index = 0; index < count; index++)
             {
-                object obj = manager.ItemFromIndex(index);
+                object item = manager.ItemFromIndex(index);
 
-                int fullExtentOfItem = _ExtentMap.GetFullExtent(obj) + 1;
+                int fullExtentOfItem = _ExtentMap.GetFullExtent(item) + 1;
                 if (floatingOffset + fullExtentOfItem > offset)
                 {
                     offset -= floatingOffset;

@@ -319,15 +319,15 @@ namespace DevComponents.WPF.Controls
             {
                 return ColumnPresenter.SelectionState.Unselected;
             }
-            bool flag = this.IsOwnerActive() || !ParentColumns.ColumnsOwner.IsSelectionFocusAware;
+            bool isOwnerActive = this.IsOwnerActive() || !ParentColumns.ColumnsOwner.IsSelectionFocusAware;
             ColumnPresenter.SelectionState selectionState = ColumnPresenter.SelectionState.Unselected;
             if (IsSelected)
             {
-                selectionState = (flag ? ColumnPresenter.SelectionState.ColumnSelected : ColumnPresenter.SelectionState.SelectedInactive);
+                selectionState = (isOwnerActive ? ColumnPresenter.SelectionState.ColumnSelected : ColumnPresenter.SelectionState.SelectedInactive);
             }
             else if (ParentColumns.ColumnsOwner.HighlightSelectedCellColumnHeader && this.ColumnDefinition != null && this.ColumnDefinition.IsCellSelectedWithin)
             {
-                selectionState = (flag ? ColumnPresenter.SelectionState.CellSelectedWithin : ColumnPresenter.SelectionState.SelectedInactive);
+                selectionState = (isOwnerActive ? ColumnPresenter.SelectionState.CellSelectedWithin : ColumnPresenter.SelectionState.SelectedInactive);
             }
             return selectionState;
         }
@@ -593,7 +593,7 @@ namespace DevComponents.WPF.Controls
             // Holds the last left-pinned presenter met in column order, which receives the
             // separator state after the loop.
             ColumnPresenter pinnedLeftLastColumn = null;
-            bool flag = false;
+            bool firstRightPinnedSeen = false;
             bool showPinnedColumnOrRowSeparator = ParentColumns.ColumnsOwner.ShowPinnedColumnOrRowSeparator;
             foreach (ColumnPresenter columnPresenter in ParentColumns.ColumnPresenters)
             {
@@ -610,7 +610,7 @@ namespace DevComponents.WPF.Controls
                         // Only the first right-pinned presenter in order gets the separator state,
                         // and only when the owner shows pinned separators; the flag records that
                         // the first one has been seen.
-                        if (!flag && showPinnedColumnOrRowSeparator)
+                        if (!firstRightPinnedSeen && showPinnedColumnOrRowSeparator)
                         {
                             columnPresenter.GoToPinState("PinnedRightFirst");
                         }
@@ -618,7 +618,7 @@ namespace DevComponents.WPF.Controls
                         {
                             columnPresenter.GoToPinState("PinnedRight");
                         }
-                        flag = true;
+                        firstRightPinnedSeen = true;
                         continue;
                     }
                 }
@@ -672,17 +672,17 @@ namespace DevComponents.WPF.Controls
         /// </summary>
         private void ResizeToFixedRightEdge(Thumb thumb, double change)
         {
-            ColumnDefinition columnDefinition = null;
-            ColumnDefinition columnDefinition1 = null;
+            ColumnDefinition leftColumn = null;
+            ColumnDefinition rightColumn = null;
             switch (thumb.HorizontalAlignment)
             {
                 case HorizontalAlignment.Left:
                 {
-                    columnDefinition1 = this.ColumnDefinition;
-                    int indexInParent = columnDefinition1.IndexInParent - 1;
+                    rightColumn = this.ColumnDefinition;
+                    int indexInParent = rightColumn.IndexInParent - 1;
                     if (indexInParent >= 0)
                     {
-                        columnDefinition = this.ColumnDefinition.ParentCollection.InternalColumns[indexInParent];
+                        leftColumn = this.ColumnDefinition.ParentCollection.InternalColumns[indexInParent];
                         break;
                     }
                     else
@@ -696,11 +696,11 @@ namespace DevComponents.WPF.Controls
                 }
                 case HorizontalAlignment.Right:
                 {
-                    columnDefinition = this.ColumnDefinition;
-                    int num = columnDefinition.IndexInParent + 1;
-                    if (num < this.ColumnDefinition.ParentCollection.InternalColumns.Count)
+                    leftColumn = this.ColumnDefinition;
+                    int nextIndex = leftColumn.IndexInParent + 1;
+                    if (nextIndex < this.ColumnDefinition.ParentCollection.InternalColumns.Count)
                     {
-                        columnDefinition1 = this.ColumnDefinition.ParentCollection.InternalColumns[num];
+                        rightColumn = this.ColumnDefinition.ParentCollection.InternalColumns[nextIndex];
                     }
                     break;
                 }
@@ -711,7 +711,7 @@ namespace DevComponents.WPF.Controls
             }
             // The first column or the last column has no neighbour on that side, so there is
             // nothing to trade width with.
-            if (columnDefinition == null || columnDefinition1 == null)
+            if (leftColumn == null || rightColumn == null)
             {
                 return;
             }
@@ -720,16 +720,16 @@ namespace DevComponents.WPF.Controls
                 // Worked example: shrinking by 20 from a 40-pixel column gives 20, below the
                 // 30-pixel floor, so change becomes -10 and the width is pinned at 30; the
                 // neighbour then grows by only 10, keeping the total width constant.
-                double pixelWidth = columnDefinition.PixelWidth + change;
+                double pixelWidth = leftColumn.PixelWidth + change;
                 if (pixelWidth < 30)
                 {
                     change = change + (30 - pixelWidth);
                     pixelWidth = 30;
                 }
-                columnDefinition.UserSetPixelWidth(pixelWidth);
+                leftColumn.UserSetPixelWidth(pixelWidth);
                 if (change < 0)
                 {
-                    columnDefinition1.UserSetPixelWidth(columnDefinition1.PixelWidth - change);
+                    rightColumn.UserSetPixelWidth(rightColumn.PixelWidth - change);
                 }
             }
             else if (change > 0)
@@ -737,16 +737,16 @@ namespace DevComponents.WPF.Controls
                 // Mirror of the shrinking case: the neighbour gives up width down to 30 pixels,
                 // and only the width it actually gave up (the reduced change) is added to the left
                 // column, so the sum of the two widths never changes.
-                double num1 = columnDefinition1.PixelWidth - change;
-                if (num1 < 30)
+                double rightWidth = rightColumn.PixelWidth - change;
+                if (rightWidth < 30)
                 {
-                    change = change - (30 - num1);
-                    num1 = 30;
+                    change = change - (30 - rightWidth);
+                    rightWidth = 30;
                 }
-                columnDefinition1.UserSetPixelWidth(num1);
+                rightColumn.UserSetPixelWidth(rightWidth);
                 if (change > 0)
                 {
-                    columnDefinition.UserSetPixelWidth(columnDefinition.PixelWidth + change);
+                    leftColumn.UserSetPixelWidth(leftColumn.PixelWidth + change);
                 }
             }
         }
