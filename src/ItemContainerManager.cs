@@ -181,9 +181,9 @@ namespace DevComponents.WPF.Controls
 
         public virtual object ItemFromContainer(FrameworkElement container)
         {
-            // An item that is its own container is returned as is. Otherwise falls back to the
-            // container itself when it has no DataContext.
-            return Contains(container) ? container : (container.DataContext ?? container);
+            // Falls back to the container itself when it has no DataContext, which covers items
+            // that are their own containers.
+            return container.DataContext ?? container;
         }
 
         public virtual int IndexFromItem(object item)
@@ -874,6 +874,12 @@ namespace DevComponents.WPF.Controls
                 // match entries in Groups.
                 return groupContainer.Group.Group;
             }
+
+            // A row stands for its Item, as in TabularControlItemContainerManager; a row that is
+            // its own item has an inherited DataContext, so that cannot be used.
+            AdvRowControl row = container as AdvRowControl;
+            if (row != null)
+                return row.Item;
 
             return base.ItemFromContainer(container);
         }
