@@ -265,15 +265,15 @@ namespace DevComponents.WPF.Controls
             AdvTabularControl.CanUserDeleteItemProperty.AddOwner(typeof(AdvTreeNode), new UIPropertyMetadata(false, (s, e) =>
             {
                 // Turning the flag on adds an input binding that routes the Delete key to the
-                // delete-selected command. Turning it off passes a binding with the same command
-                // and gesture to Remove. The property is also linked to the parent's value in
+                // delete-selected command. Turning it off removes the binding with that command
+                // and gesture. The property is also linked to the parent's value in
                 // EnsureInheritedProperties, so a nested node follows its parent's setting unless
                 // something else sets it.
                 AdvTreeNode r = ((AdvTreeNode)s);
                 if ((bool)e.NewValue)
                     r.InputBindings.Add(new InputBinding(AdvTabularControl.DeleteSelectedCommand, new KeyGesture(Key.Delete)));
                 else
-                    r.InputBindings.Remove(new InputBinding(AdvTabularControl.DeleteSelectedCommand, new KeyGesture(Key.Delete)));
+                    r.InputBindings.Remove(r.InputBindings.OfType<InputBinding>().FirstOrDefault(b => b.Command == AdvTabularControl.DeleteSelectedCommand && (b.Gesture as KeyGesture)?.Key == Key.Delete));
 
             }));
 
