@@ -125,15 +125,14 @@ namespace DevComponents.WPF.Controls
         }
 
         /// <summary>
-        /// The command bindings are removed by new instances. Removal only succeeds if the
-        /// collection matches them by value, not by reference.
+        /// Unhooks the window without destroying it, and removes the window command bindings
+        /// that Attach added.
         /// </summary>
         public void Detatch()
         {
             if (_HwndSource != null)
             {
                 _HwndSource.RemoveHook(WinProc);
-                _HwndSource.Dispose();
                 _HwndSource = null;
             }
 
@@ -143,12 +142,8 @@ namespace DevComponents.WPF.Controls
             // as they are.
             _Window.ClearValue(Window.WindowStyleProperty);
 
-            _Window.CommandBindings.Remove(new CommandBinding(WindowCommands.MinimizeCommand, MinimizeCommandExecuted, MinimizeCommandCanExecute));
-            _Window.CommandBindings.Remove(new CommandBinding(WindowCommands.MaximizeCommand, MaximizeCommandExecuted, MaximizeCommandCanExecute));
-            _Window.CommandBindings.Remove(new CommandBinding(WindowCommands.RestoreCommand, RestoreCommandExecuted, RestoreCommandCanExecute));
-            _Window.CommandBindings.Remove(new CommandBinding(WindowCommands.MoveCommand, MoveCommandExecuted, MoveCommandCanExecute));
-            _Window.CommandBindings.Remove(new CommandBinding(WindowCommands.SizeCommand, SizeCommandExecuted, SizeCommandCanExecute));
-            _Window.CommandBindings.Remove(new CommandBinding(WindowCommands.CloseCommand, CloseCommandExecuted));
+            foreach (CommandBinding binding in _Window.CommandBindings.OfType<CommandBinding>().Where(b => b.Command is RoutedCommand command && command.OwnerType == typeof(WindowCommands)).ToList())
+                _Window.CommandBindings.Remove(binding);
 
             _Window.Closed -= HandleWindowClosed;
             _Window.StateChanged -= HandleWindowStateChanged;
@@ -413,8 +408,8 @@ namespace DevComponents.WPF.Controls
 
                 if (GetHidesTaskbarWhenMaximized(_Window))
                 {
-                    Minmax.ptMaxPosition.x = monitorArea.Left;
-                    Minmax.ptMaxPosition.y = monitorArea.Top;
+                    Minmax.ptMaxPosition.x = 0;
+                    Minmax.ptMaxPosition.y = 0;
                     Minmax.ptMaxSize.x = Math.Abs(monitorArea.Right - monitorArea.Left);
                     Minmax.ptMaxSize.y = Math.Abs(monitorArea.Bottom - monitorArea.Top);
                 }
@@ -674,9 +669,9 @@ namespace DevComponents.WPF.Controls
             appbarData.hWnd = hwnd;
             NativeMethods.SHAppBarMessage((int)ABM.GETTASKBARPOS, ref appbarData);
 
-            // ABM_GETSTATE returns a bit field. Any nonzero bit, auto-hide or always-on-top,
-            // counts as true here.
-            bool autoHideEnabled = Convert.ToBoolean(NativeMethods.SHAppBarMessage((int)ABM.GETSTATE, ref appbarData));
+            // ABM_GETSTATE returns a bit field. Only the auto-hide bit (ABS_AUTOHIDE, 1) counts;
+            // always-on-top (2) does not.
+            bool autoHideEnabled = (NativeMethods.SHAppBarMessage((int)ABM.GETSTATE, ref appbarData) & 1) != 0;
             if (!autoHideEnabled)
                 return mmi;
 
