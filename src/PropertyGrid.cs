@@ -111,6 +111,7 @@ namespace DevComponents.WPF.Controls {
         private PropertyGridPropertyCollection _Properties;
         private EditorDescriptorSet _EditorDescriptors;
         private PropertyDefinitionCollection _PropertyDefinitions;
+        private List<PropertyDefinition> _CustomDefinitionsAdded = new List<PropertyDefinition>();
         private ObservableCollection<object> _ToolBarItems;
 
         #endregion      
@@ -1127,18 +1128,14 @@ namespace DevComponents.WPF.Controls {
                 if (observableCustomDefinitions != null)
                     observableCustomDefinitions.CollectionChanged -= HandleCustomPropertyDefinitionsCollectionChanged;
 
-                // Replacing the custom list clears every definition, including the built-in string
-                // definition added in the PropertyDefinitions getter. Only definitions whose
-                // logical parent is this grid are detached from the logical tree.
-                foreach (var definition in PropertyDefinitions) {
-                    if (LogicalTreeHelper.GetParent(definition) == this)
-                        RemoveLogicalChild(definition);
-                }
-                // Clear raises Reset, which the PropertyDefinitions handler ignores. That is why
-                // logical children are removed by hand in the loop above.
-                PropertyDefinitions.Clear();
+                // Only the definitions taken from the custom list are removed; the built-in string
+                // definition and definitions added directly stay. Remove also detaches them from
+                // the logical tree when this grid is their parent.
+                foreach (var definition in _CustomDefinitionsAdded)
+                    PropertyDefinitions.Remove(definition);
             }
 
+            _CustomDefinitionsAdded = newCustomDefinitions?.ToList() ?? new List<PropertyDefinition>();
             if (newCustomDefinitions != null) {
                 foreach (var definition in newCustomDefinitions) {
                     PropertyDefinitions.Add(definition);
@@ -1156,10 +1153,12 @@ namespace DevComponents.WPF.Controls {
                 // Items that are not PropertyDefinition instances are ignored in both Add and
                 // Remove.
                 foreach (var newItem in e.NewItems.OfType<PropertyDefinition>()) {
+                    _CustomDefinitionsAdded.Add(newItem);
                     PropertyDefinitions.Add(newItem);
                 }
             } else if (e.Action == NotifyCollectionChangedAction.Remove) {
                 foreach (var oldItem in e.OldItems.OfType<PropertyDefinition>()) {
+                    _CustomDefinitionsAdded.Remove(oldItem);
                     PropertyDefinitions.Remove(oldItem);
                 }
             } else
