@@ -91,7 +91,7 @@ namespace DevComponents.WPF.Controls
                 ScrollViewer scrollViewer = (ScrollViewer)s;
                 // A helper is only created for a positive period; a zero or default Duration looks
                 // up an existing helper and tears it down, or does nothing if none exists.
-                FadeOutHelper helper = GetFadeOutHelper(scrollViewer, duration.TimeSpan.TotalSeconds > 0);
+                FadeOutHelper helper = GetFadeOutHelper(scrollViewer, duration.HasTimeSpan && duration.TimeSpan.TotalSeconds > 0);
                 if (helper != null)
                     helper.Duration = duration;
             })));
@@ -161,7 +161,7 @@ namespace DevComponents.WPF.Controls
                 set
                 {
                     _Duration = value;
-                    if (_Duration.TimeSpan.TotalSeconds > 0)
+                    if (_Duration.HasTimeSpan && _Duration.TimeSpan.TotalSeconds > 0)
                         Setup();
                     else
                         TearDown();
@@ -327,21 +327,21 @@ namespace DevComponents.WPF.Controls
             DependencyProperty.RegisterAttached("HorizontalScrollWheel", typeof(bool), typeof(ScrollViewerBehavior),
             new FrameworkPropertyMetadata(false, (s, e) =>
                 {
-                    // Only true attaches a handler; setting it back to false leaves the handler
-                    // attached, and setting true twice attaches it twice.
+                    ScrollViewer sv = (ScrollViewer)s;
                     if ((bool)e.NewValue)
-                    {
-                        ScrollViewer sv = (ScrollViewer)s;
-                        sv.PreviewMouseWheel += new MouseWheelEventHandler(
-                          (s1, e1) =>
-                          {
-                              // Marks the event handled so the viewer does not also scroll
-                              // vertically; a wheel notch of +120 moves the offset 120 units left.
-                              e1.Handled = true;
-                              sv.ScrollToHorizontalOffset(sv.HorizontalOffset - e1.Delta);
-                          });
-                    }
+                        sv.PreviewMouseWheel += ScrollViewer_HorizontalMouseWheel;
+                    else
+                        sv.PreviewMouseWheel -= ScrollViewer_HorizontalMouseWheel;
                 }));
+
+        private static void ScrollViewer_HorizontalMouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            // Marks the event handled so the viewer does not also scroll
+            // vertically; a wheel notch of +120 moves the offset 120 units left.
+            ScrollViewer sv = (ScrollViewer)sender;
+            e.Handled = true;
+            sv.ScrollToHorizontalOffset(sv.HorizontalOffset - e.Delta);
+        }
 
         /// <summary>
         /// Gets the value of the HorizontalScrollWheel attached dependency property from the specified object.
