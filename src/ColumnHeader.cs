@@ -568,8 +568,13 @@ namespace DevComponents.WPF.Controls
             OpeningBuiltInContextMenuEventArgs args = new OpeningBuiltInContextMenuEventArgs(cm, this);
             RaiseEvent(args);
             // A handled event keeps the menu from being assigned, so it is not shown. Moved
-            // UIElement headers are then never restored.
-            if (args.Handled) return;
+            // UIElement headers are then put back at once.
+            if (args.Handled)
+            {
+                if (headersToPutBack != null)
+                    foreach (var pair in headersToPutBack) pair.Key.Header = pair.Value;
+                return;
+            }
             //when the menu closes, detach it and put the moved headers back
             RoutedEventHandler closedHandler = null;
             closedHandler = (a, b) =>
