@@ -277,14 +277,14 @@ namespace DevComponents.WPF.Controls
         /// </summary>
         public static readonly DependencyProperty MaximumProperty =
             DependencyProperty.Register(nameof(Maximum), typeof(double), typeof(NumericSpinner),
-                new UIPropertyMetadata(double.PositiveInfinity));
+                new UIPropertyMetadata(double.PositiveInfinity, (s, e) => s.CoerceValue(ValueProperty)));
 
         /// <summary>
         /// Identifies the Minimum Dependency property.
         /// </summary>
         public static readonly DependencyProperty MinimumProperty =
             DependencyProperty.Register(nameof(Minimum), typeof(double), typeof(NumericSpinner),
-                new UIPropertyMetadata(double.NegativeInfinity));
+                new UIPropertyMetadata(double.NegativeInfinity, (s, e) => s.CoerceValue(ValueProperty)));
 
         /// <summary>
         /// Identifies the NullValueDisplayString dependency property.
