@@ -73,6 +73,8 @@ namespace DevComponents.WPF.Controls
 		public void BringToTop(PropertyGridProperty property)
 		{
 			var element = ItemContainerGenerator.ContainerFromItem(property) as PropertyGridItem;
+			if (element == null)
+				return;
 
 			// this will push the desired element to the bottom of the list
 			_ScrollViewer.ScrollToVerticalOffset(10000);
