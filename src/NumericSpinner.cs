@@ -229,7 +229,7 @@ namespace DevComponents.WPF.Controls
         public Type ValueType
         {
             get { return (Type)GetValue(ValueTypeProperty); }
-            set { SetValue(ValueTypeProperty, value); }
+            set { SetCurrentValue(ValueTypeProperty, value); }
         }
 
         #endregion
@@ -567,6 +567,9 @@ namespace DevComponents.WPF.Controls
             var value = GetValueAsDouble();
             var increment = EnsureIncrement();
             var newValue = Math.Min(Maximum, value + increment);
+            // An integral ValueType cannot hold a step past its own range; it stops at the edge.
+            if (ValueType != null && ValueType.IsNumericIntegral())
+                newValue = Math.Min(newValue, Convert.ToDouble(ValueType.GetField("MaxValue").GetValue(null)));
 
             // Snaps tiny results to zero so repeated float steps land on 0 exactly. Example: 0.1
             // stepped down from 0.1000000001 by 0.1 gives about 1e-10, below 1e-6, so 0.
@@ -592,6 +595,8 @@ namespace DevComponents.WPF.Controls
             var value = GetValueAsDouble();
             var increment = EnsureIncrement();
             var newValue = Math.Max(Minimum, value - increment);
+            if (ValueType != null && ValueType.IsNumericIntegral())
+                newValue = Math.Max(newValue, Convert.ToDouble(ValueType.GetField("MinValue").GetValue(null)));
 
             if (Math.Abs(newValue) < 1e-5 * increment)
                 newValue = 0;
@@ -842,12 +847,12 @@ namespace DevComponents.WPF.Controls
                     _TextBox.Text = NullValueDisplayString;
             }
             else if (value.GetType() != ValueType)
-                _TextBox.Text = value.ToString();
+                _TextBox.Text = Convert.ToString(value, CultureInfo.CurrentUICulture);
             else
             {
                 var format = GetEffectiveValueFormat();
                 // This relies on a ToString(format) extension for object values.
-                _TextBox.Text = string.IsNullOrWhiteSpace(format) ? value.ToString() : value.ToString(format);
+                _TextBox.Text = string.IsNullOrWhiteSpace(format) ? Convert.ToString(value, CultureInfo.CurrentUICulture) : value.ToString(format);
             }
         }
 
