@@ -1577,6 +1577,12 @@ namespace DevComponents.WPF.Controls
                     if (currentItemTemplate != null)
                         this.ClearValue(ItemTemplateProperty);
                 }
+                else
+                {
+                    // An item of the previous item's type takes the template found for that item,
+                    // which was kept as HeaderTemplate.
+                    currentItemTemplate = HeaderTemplate;
+                }
             }
             else if (currentItemTemplate != ItemTemplate)
             {
@@ -3281,7 +3287,13 @@ namespace DevComponents.WPF.Controls
             if (Items.UsingInternalCollection && e.Action == NotifyCollectionChangedAction.Add)
             {
                 foreach (FrameworkElement item in e.NewItems.OfType<FrameworkElement>())
-                    AddLogicalChild(item);
+                    if (LogicalTreeHelper.GetParent(item) == null)
+                        AddLogicalChild(item);
+            }
+            if (e.OldItems != null && e.Action != NotifyCollectionChangedAction.Move)
+            {
+                foreach (FrameworkElement item in e.OldItems.OfType<FrameworkElement>())
+                    RemoveLogicalChild(item);
             }
             // HasItems follows every change, but ItemsChanged is raised only while the node is
             // connected.
