@@ -181,8 +181,8 @@ namespace DevComponents.WPF.Controls
                 _ScrollViewer.PreviewMouseMove += new System.Windows.Input.MouseEventHandler(HandleScrollViewerMouseMove);
                 if (_Timer == null)
                 {
-                    // The interval is taken only when the timer is first created; a later change
-                    // of Duration does not update it.
+                    // The interval is taken when the timer is created; TearDown drops the timer, so
+                    // a later Setup takes the new Duration.
                     _Timer = new DispatcherTimer(DispatcherPriority.ContextIdle, _ScrollViewer.Dispatcher);
                     _Timer.Interval = Duration.TimeSpan;
                     _Timer.Tick += new EventHandler(HandleTimerTick);
@@ -204,8 +204,15 @@ namespace DevComponents.WPF.Controls
             }
             private void TearDown()
             {
+                // The timer is dropped so a later Setup creates a subscribed one with the new period.
                 if (_Timer != null)
+                {
+                    _Timer.Stop();
                     _Timer.Tick -= new EventHandler(HandleTimerTick);
+                    _Timer = null;
+                }
+                _IsScrollBarVisible = false;
+                _ScrollViewer.Loaded -= new RoutedEventHandler(HandleScrollViewerLoaded);
 
                 // Removing a new delegate instance works because delegates to the same method and
                 // target compare equal.
@@ -234,7 +241,8 @@ namespace DevComponents.WPF.Controls
             private void HandleScrollViewerMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
             {
                 // Each move restarts the countdown, so the bars fade out only after a full period
-                // with no movement.
+                // with no movement. Start alone does not restart a running timer.
+                _Timer.Stop();
                 _Timer.Start();
                 DoFadeInAnimation();
             }
