@@ -137,6 +137,7 @@ namespace DevComponents.WPF.Controls
             }
 
             _Hwnd = IntPtr.Zero;
+            _Window.SourceInitialized -= HandleWindowSourceInitialized;
 
             // Clears only the local WindowStyle value. The style bits changed by ModifyStyle stay
             // as they are.
