@@ -1330,8 +1330,8 @@ namespace DevComponents.WPF.Controls {
                     // a new selected objects set. There might be some cases where an item is added or removed and the 
                     // grid shows the common properties of the new set of objects but for now being liberal works fine
                     _SelectedObjectsChanging = false;
-                    OnSelectedObjectsChanged();
                     LoadProperties();
+                    OnSelectedObjectsChanged();
                 }), DispatcherPriority.ContextIdle);
 
             }
@@ -1352,6 +1352,9 @@ namespace DevComponents.WPF.Controls {
             }
             Properties.Load();
             SetInitialSelectedProperty();
+            // An automatic name column is sized again for the new rows once their containers exist.
+            if (double.IsNaN(FirstColumnWidth))
+                Dispatcher.BeginInvoke(new Action(PropertyItemsControl.RefreshGridLinePosition), DispatcherPriority.Loaded);
         }
 
         private void RefreshProperties() {
