@@ -249,8 +249,7 @@ namespace DevComponents.WPF.Controls
                         {
                             this.InvalidateMeasure();
                             this.UpdateLayout();
-                        }
-                ,
+                        },
                 System.Windows.Threading.DispatcherPriority.Background,
                 new object[0]
             );
